@@ -16,7 +16,6 @@ using SpaceFillRevit2026.Commands.Compare;
 using System.Xml.Serialization;
 using System.IO;
 using Autodesk.Revit.Attributes;
-using Chonk.Elements;
 using Application = Autodesk.Revit.ApplicationServices.Application;
 using StorageType = Autodesk.Revit.DB.StorageType;
 using ConverterRevit;
@@ -33,9 +32,7 @@ using Chonk.Geometry;
 using System.Windows.Documents;
 using System.Windows.Input;
 using SpaceFillRevit2026.Commands.Interpolate;
-using PluginUtils.Revit;
 using Chonk.DocumentGeometries;
-using SpaceFill.Utils;
 using SpaceFill.Search;
 using Rhino.Geometry;
 using SpaceFillUI;
@@ -451,13 +448,13 @@ namespace SpaceFillRevit2026.DockablePane
 
                         List<ElementId> addedElementIds = diff.Added.Select(guid => guid.ToElementId()).ToList();
                         List<ElementId> removedElementIds = diff.Removed.Select(guid => guid.ToElementId()).ToList();
-                        // Both ends (B and A) of each isometric pair are collected, so this count
-                        // is twice the number of pairs. The scaled list below takes only B, and
-                        // HighlightDiffElements never colours it; it appears only in the result
-                        // text.
-                        List<ElementId> inferredIsometricElementIds = diff.InferredIsometricallyTransformed.Select(dt => dt.B.ToElementId()).ToList();
-                        inferredIsometricElementIds.AddRange(diff.InferredIsometricallyTransformed.Select(dt => dt.A.ToElementId()).ToList());
-                        List<ElementId> inferredScaledElementIds = diff.InferredUniformlyScaledTransformed.Select(dt => dt.B.ToElementId()).ToList();
+                        // Both ends (Target and Source) of each isometric pair are collected, so
+                        // this count is twice the number of pairs. The scaled list below takes only
+                        // Target, and HighlightDiffElements never colours it; it appears only in
+                        // the result text.
+                        List<ElementId> inferredIsometricElementIds = diff.InferredIsometricallyTransformed.Select(dt => dt.Target.ToElementId()).ToList();
+                        inferredIsometricElementIds.AddRange(diff.InferredIsometricallyTransformed.Select(dt => dt.Source.ToElementId()).ToList());
+                        List<ElementId> inferredScaledElementIds = diff.InferredUniformlyScaledTransformed.Select(dt => dt.Target.ToElementId()).ToList();
 
                         HighlightDiffElements(activeView, addedElementIds, removedElementIds, inferredIsometricElementIds, inferredScaledElementIds);
                         string resultText = $"Comparison between {currentLevel.Name} and {selectedComparisonLevel.Name}:\n" +
@@ -1458,7 +1455,7 @@ namespace SpaceFillRevit2026.DockablePane
                 string fingerprint = PluginUtils.Licensing.FingerPrintCreator.Create(dataEntry.Email);
 
                 // Create proper license Input object using the correct constructor
-                Input licenseInput = new Input(
+                SharedLicensing.Input licenseInput = new SharedLicensing.Input(
                    mail: dataEntry.Email,                    // Email address
                    finger: fingerprint,                      // Hardware fingerprint
                    creationDate: DateTime.Now,               // Creation date
