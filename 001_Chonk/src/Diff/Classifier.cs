@@ -55,9 +55,9 @@ public class Classifier
         var clusters = new ClusterByDescriptorCreator(DocumentGeometries).ClustersByDescriptor;
         var grouper = new TransformGrouper();
         grouper.GroupByMatches(DocumentGeometries, clusters);
-        AddExternalOnlyAndUnmatched(grouper.ExternalOnly(), grouper.Unmatched());
-        AddUniqueMatches(grouper.UniqueMatches());
-        AddAmbiguousMatches(grouper.AmbiguousMatches());
+        AddExternalOnlyAndUnmatched(grouper.ExternalOnly, grouper.Unmatched);
+        AddUniqueMatches(grouper.UniqueMatches);
+        AddAmbiguousMatches(grouper.AmbiguousMatches);
         // Ids in the set that have no geometry in the array count as unchecked. For example, 10
         // ids with 7 geometries gives 3.
         Diff.UnCheckedInExternal = lengthExternal - documentGeometriesExternal.Length;
@@ -101,7 +101,7 @@ public class Classifier
 
         foreach (var pair in pairs)
         {
-            diffBuilder.BuildDiff(pair.FirstDocuments(), pair.SecondDocuments());
+            diffBuilder.BuildDiff(pair.FirstDocuments, pair.SecondDocuments);
         }
     }
 

@@ -10,6 +10,17 @@ namespace Chonk.GroupingByDescriptor
         public bool? Mirror { get; set; }
         public double Scale { get; set; }
 
+        public Match(bool same)
+        {
+            Same = same;
+        }
+
+        public Match(bool same, double scale)
+        {
+            Same = same;
+            Scale = scale;
+        }
+
         public Match(bool same, bool? mirror)
         {
             Same = same;

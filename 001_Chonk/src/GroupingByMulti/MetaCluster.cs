@@ -22,7 +22,7 @@ public class MetaCluster
     {
         this.clusterByDescriptor = clusterByDescriptor;
 
-        transformedDescriptorPoints = clusterByDescriptor.Input.GetTransformedDescriptorPoints();
+        transformedDescriptorPoints = clusterByDescriptor.Input.GetGeometryPoints();
 
         geometriesWithMoreThanOneDescriptorPoint = clusterByDescriptor.MapToClusterIndexes(clusterByDescriptor.Input.InputGeometryIndexes).ToArray();
     }
