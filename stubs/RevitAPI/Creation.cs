@@ -1,0 +1,31 @@
+// Stand-in for Revit's API (Autodesk.Revit.Creation): Revit can't be had here. Only the members the
+// add-in calls; the host's plain work done for real.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+
+namespace Autodesk.Revit.Creation;
+
+public class Document
+{
+    private readonly DB.Document document;
+
+    internal Document(DB.Document document)
+    {
+        this.document = document;
+    }
+
+    /// <summary>
+    /// Places the given unplaced room, or a new one when null, in the circuit: it takes the
+    /// circuit's boundaries and a location inside it, at the circuit's base.
+    /// </summary>
+    public Room NewRoom(Room? room, PlanCircuit circuit)
+    {
+        var placed = room ?? new Room();
+        placed.CenterBoundary = circuit.CenterBoundary;
+        placed.FinishBoundary = circuit.FinishBoundary;
+        placed.Location = new LocationPoint(circuit.PointInsideAtBase);
+        if (placed.Document != document)
+            document.Add(placed);
+        return placed;
+    }
+}
