@@ -58,7 +58,7 @@ public static class ConversionCurve
             newGeometry = new DocumentGeometryCurve(
                 points.ToArray(),
                 id,
-                new GeometryType[] { GeometryType.Line }
+                new GeometryType[] { GeometryType.Polyline }
             );
         }
         else if (curveType == typeof(Arc))
@@ -79,7 +79,7 @@ public static class ConversionCurve
                 newGeometry = new DocumentGeometryCurve(
                     points3.Select(x => Utils.ToRhino3dmPoint(x, zOffset)).ToArray(),
                     id,
-                    new GeometryType[] { GeometryType.CircleFull },
+                    new GeometryType[] { GeometryType.Circle },
                     true
                 );
             }
@@ -98,7 +98,7 @@ public static class ConversionCurve
                 newGeometry = new DocumentGeometryCurve(
                     points3.Select(x => Utils.ToRhino3dmPoint(x, zOffset)).ToArray(),
                     id,
-                    new GeometryType[] { GeometryType.CircleArc },
+                    new GeometryType[] { GeometryType.Arc },
                     true
                 );
             }

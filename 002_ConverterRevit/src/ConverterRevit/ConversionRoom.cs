@@ -33,8 +33,7 @@ public class ConversionRoom
         // twice; without boundaries it falls back to the origin.
         var sumAverage = sum.Length > 0 ? new Point3d(sum.Average(e => e.X), sum.Average(e => e.Y), sum.Average(e => e.Z)) : new Point3d(0,0,0);
         
-        // zOffset is added a second time here, because the averaged points already include it.
-        var point3D = Utils.ToRhino3dmPoint(new Autodesk.Revit.DB.XYZ(sumAverage.X, sumAverage.Y, sumAverage.Z), zOffset);
+        var point3D = Utils.ToRhino3dmPoint(new Autodesk.Revit.DB.XYZ(sumAverage.X, sumAverage.Y, sumAverage.Z));
 
         var points = new Point3d[] { point3D };
 
