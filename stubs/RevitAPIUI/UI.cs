@@ -171,3 +171,9 @@ public class ExternalEvent
         }
     }
 }
+
+/// <summary>Shows a message to the user: here, on the console.</summary>
+public static class TaskDialog
+{
+    public static void Show(string title, string mainInstruction) => Console.WriteLine($"{title}: {mainInstruction}");
+}

@@ -22,6 +22,15 @@ public class Document
     }
 
     public string PathName { get; private set; }
+
+    /// <summary>The file's name without extension once saved; until then the title given.</summary>
+    public string Title
+    {
+        get => PathName.Length > 0 ? Path.GetFileNameWithoutExtension(PathName) : title;
+        set => title = value;
+    }
+
+    private string title = string.Empty;
     public View? ActiveView { get; set; }
     public Creation.Document Create { get; }
 
@@ -54,8 +63,38 @@ public class Document
     /// <summary>The first placed room whose boundary holds the point.</summary>
     public Room? GetRoomAtPoint(XYZ point) => elements.OfType<Room>().FirstOrDefault(r => r.IsPointInRoom(point));
 
-    /// <summary>Opens the family's own document, under the file the family was loaded from.</summary>
-    public Document EditFamily(Family family) => new(family.PathName);
+    /// <summary>Opens the family's own document, under the file the family was loaded from, holding the family and its types.</summary>
+    public Document EditFamily(Family family)
+    {
+        var familyDocument = new Document(family.PathName);
+        familyDocument.AddCopyOf(family, this, family.PathName);
+        return familyDocument;
+    }
+
+    /// <summary>
+    /// Loads the family of the family document saved under the path, with its types; false when
+    /// no family is saved there or one of that name is loaded already.
+    /// </summary>
+    public bool LoadFamily(string filename, out Family? family)
+    {
+        family = null;
+        var fullPath = Path.GetFullPath(filename);
+        if (!File.Exists(fullPath) || !savedDocuments.TryGetValue(fullPath, out var familyDocument))
+            return false;
+        var loaded = familyDocument.elements.OfType<Family>().FirstOrDefault();
+        if (loaded == null || elements.OfType<Family>().Any(f => f.Name == loaded.Name))
+            return false;
+        family = AddCopyOf(loaded, familyDocument, fullPath);
+        return true;
+    }
+
+    private Family AddCopyOf(Family family, Document source, string pathName)
+    {
+        var copy = Add(new Family { Name = family.Name, Category = family.Category, FamilyPlacementType = family.FamilyPlacementType, IsInPlace = family.IsInPlace, PathName = pathName });
+        foreach (var symbol in source.elements.OfType<FamilySymbol>().Where(s => s.Family == family).ToList())
+            Add(new FamilySymbol(copy, symbol.Name) { Category = symbol.Category, GeometryElement = symbol.GeometryElement });
+        return copy;
+    }
 
     public void SaveAs(string path, SaveAsOptions options)
     {

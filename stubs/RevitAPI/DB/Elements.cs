@@ -37,6 +37,9 @@ public class Element
     public Document Document { get; internal set; } = null!;
     public Category? Category { get; set; }
     public Location? Location { get; set; }
+
+    /// <summary>The level the element stands on; invalid when it has none.</summary>
+    public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
     public ParameterSet Parameters { get; }
 
     /// <summary>The element's geometry, which get_Geometry hands out.</summary>
@@ -57,6 +60,13 @@ public class ElementType : Element
 public enum BuiltInCategory
 {
     OST_Furniture,
+    OST_FurnitureSystems,
+    OST_Casework,
+    OST_PlumbingFixtures,
+    OST_SpecialityEquipment,
+    OST_Rooms,
+    OST_Floors,
+    OST_RoomSeparationLines,
 }
 
 public class Category
@@ -249,6 +259,11 @@ public class FamilySymbol : ElementType
 
     public Family? Family { get; set; }
     public string FamilyName => Family?.Name ?? string.Empty;
+
+    /// <summary>Whether the type may be placed; Activate makes it so.</summary>
+    public bool IsActive { get; private set; }
+
+    public void Activate() => IsActive = true;
 }
 
 public class FamilyInstance : Element
@@ -294,6 +309,9 @@ public class View : Element
 
     public bool IsTemplate { get; set; }
     public bool CanBePrinted { get; set; } = true;
+
+    /// <summary>The level a plan view shows; null for a view of no level.</summary>
+    public Level? GenLevel { get; set; }
 
     public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings settings) => overrides[elementId] = settings;
 }
