@@ -2,6 +2,7 @@
 // add-in calls; the host's plain work done for real.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.Creation;
 
@@ -27,5 +28,18 @@ public class Document
         if (placed.Document != document)
             document.Add(placed);
         return placed;
+    }
+
+    /// <summary>
+    /// Places an instance of the active type at the point, facing +Y with its hand along +X, in
+    /// the open transaction.
+    /// </summary>
+    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType)
+    {
+        if (!symbol.IsActive)
+            throw new InvalidOperationException("The family type is not active.");
+        if (document.OpenTransaction == null)
+            throw new InvalidOperationException("The document has no open transaction.");
+        return document.Add(new FamilyInstance(symbol) { Location = new LocationPoint(location), Category = symbol.Category });
     }
 }

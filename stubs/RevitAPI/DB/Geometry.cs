@@ -20,7 +20,9 @@ public class XYZ
 
     internal double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
     internal XYZ Multiply(double f) => new(X * f, Y * f, Z * f);
-    internal double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
+    public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
+
+    public static XYZ BasisZ { get; } = new(0, 0, 1);
 
     public XYZ Normalize() => Multiply(1 / GetLength());
     public XYZ Negate() => Multiply(-1);
@@ -101,6 +103,8 @@ public class Line : Curve
         this.start = start;
         this.end = end;
     }
+
+    public static Line CreateBound(XYZ start, XYZ end) => new(start, end);
 
     public override bool IsClosed => false;
     public override double GetEndParameter(int index) => index == 0 ? 0 : (end - start).GetLength();
