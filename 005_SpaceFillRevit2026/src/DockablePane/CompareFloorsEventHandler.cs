@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB.Architecture;
-using Autodesk.Revit.Attributes;
 using System.IO.Packaging;
 using System.Runtime.CompilerServices;
 using System.Windows;

@@ -15,7 +15,6 @@ using System.Runtime.InteropServices;
 using SpaceFillRevit2026.Commands.Compare;
 using System.Xml.Serialization;
 using System.IO;
-using Autodesk.Revit.Attributes;
 using Application = Autodesk.Revit.ApplicationServices.Application;
 using StorageType = Autodesk.Revit.DB.StorageType;
 using ConverterRevit;

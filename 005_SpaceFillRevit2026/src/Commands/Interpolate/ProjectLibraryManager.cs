@@ -116,7 +116,7 @@ internal static class ProjectLibraryManager
     /// </summary>
     internal static string? GetFamilyPath(Document doc, string familyName, string typeName)
     {
-        var symbol = Utils.FindFamilySymbol(doc, familyName, typeName);
+        var symbol = SpaceFillRevit2026.Utils.FindFamilySymbol(doc, familyName, typeName);
         if (symbol == null) return null;
         var family = symbol.Family;
        
