@@ -18,7 +18,7 @@ public class Document
     /// Places the given unplaced room, or a new one when null, in the circuit: it takes the
     /// circuit's boundaries and a location inside it, at the circuit's base.
     /// </summary>
-    public Room NewRoom(Room? room, PlanCircuit circuit)
+    public Room NewRoom(Room room, PlanCircuit circuit)
     {
         var placed = room ?? new Room();
         placed.CenterBoundary = circuit.CenterBoundary;

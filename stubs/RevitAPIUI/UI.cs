@@ -25,11 +25,11 @@ public class UIApplication
     }
 
     public ApplicationServices.Application Application { get; }
-    public UIDocument? ActiveUIDocument { get; set; }
+    public UIDocument ActiveUIDocument { get; set; }
     public IntPtr MainWindowHandle { get; set; }
 
     /// <summary>The registered pane, or null when none is registered under the id.</summary>
-    public DockablePane? GetDockablePane(DockablePaneId id) => Panes.GetValueOrDefault(id);
+    public DockablePane GetDockablePane(DockablePaneId id) => Panes.GetValueOrDefault(id);
 }
 
 /// <summary>The session as an application sees it at start-up.</summary>
@@ -60,8 +60,8 @@ public class DockablePaneId : IEquatable<DockablePaneId>
 
     public Guid Guid { get; }
 
-    public bool Equals(DockablePaneId? other) => other is not null && other.Guid == Guid;
-    public override bool Equals(object? obj) => Equals(obj as DockablePaneId);
+    public bool Equals(DockablePaneId other) => other is not null && other.Guid == Guid;
+    public override bool Equals(object obj) => Equals(obj as DockablePaneId);
     public override int GetHashCode() => Guid.GetHashCode();
 }
 
@@ -72,13 +72,13 @@ public interface IDockablePaneProvider
 
 public class DockablePaneProviderData
 {
-    public System.Windows.FrameworkElement? FrameworkElement { get; set; }
+    public System.Windows.FrameworkElement FrameworkElement { get; set; }
 }
 
 public class DockablePane
 {
     private readonly IDockablePaneProvider provider;
-    private DockablePaneProviderData? data;
+    private DockablePaneProviderData data;
     private bool shown;
 
     internal DockablePane(string title, IDockablePaneProvider provider)

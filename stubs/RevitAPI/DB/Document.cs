@@ -22,10 +22,10 @@ public class Document
     }
 
     public string PathName { get; private set; }
-    public View? ActiveView { get; set; }
+    public View ActiveView { get; set; }
     public Creation.Document Create { get; }
 
-    internal Transaction? OpenTransaction { get; set; }
+    internal Transaction OpenTransaction { get; set; }
     internal IEnumerable<Element> Elements => elements;
 
     /// <summary>Adds the element (an id given when it has none); inside a transaction it is created by it.</summary>
@@ -42,7 +42,7 @@ public class Document
 
     internal void Remove(Element element) => elements.Remove(element);
 
-    public Element? GetElement(ElementId id) => elements.FirstOrDefault(e => e.Id == id);
+    public Element GetElement(ElementId id) => elements.FirstOrDefault(e => e.Id == id);
 
     public PlanTopology get_PlanTopology(Level level)
     {
@@ -52,7 +52,7 @@ public class Document
     }
 
     /// <summary>The first placed room whose boundary holds the point.</summary>
-    public Room? GetRoomAtPoint(XYZ point) => elements.OfType<Room>().FirstOrDefault(r => r.IsPointInRoom(point));
+    public Room GetRoomAtPoint(XYZ point) => elements.OfType<Room>().FirstOrDefault(r => r.IsPointInRoom(point));
 
     /// <summary>Opens the family's own document, under the file the family was loaded from.</summary>
     public Document EditFamily(Family family) => new(family.PathName);
@@ -222,9 +222,9 @@ public class PlanCircuit
 
     public IList<IList<BoundarySegment>> CenterBoundary { get; }
     public IList<IList<BoundarySegment>> FinishBoundary { get; }
-    internal Document? Document { get; set; }
+    internal Document Document { get; set; }
 
-    internal XYZ PointInsideAtBase => new(GetPointInside().U, GetPointInside().V, Boundaries.BaseZ(FinishBoundary));
+    internal XYZ PointInsideAtBase => Boundaries.PointInside(FinishBoundary) + new XYZ(0, 0, Boundaries.BaseZ(FinishBoundary));
 
     /// <summary>Whether a placed room of the document lies in this circuit.</summary>
     public bool IsRoomLocated => Document?.GetRoomAtPoint(PointInsideAtBase) != null;

@@ -16,11 +16,11 @@ public class ElementId : IEquatable<ElementId>
 
     public static ElementId InvalidElementId { get; } = new(-1);
 
-    public bool Equals(ElementId? other) => other is not null && other.Value == Value;
-    public override bool Equals(object? obj) => Equals(obj as ElementId);
+    public bool Equals(ElementId other) => other is not null && other.Value == Value;
+    public override bool Equals(object obj) => Equals(obj as ElementId);
     public override int GetHashCode() => Value.GetHashCode();
-    public static bool operator ==(ElementId? a, ElementId? b) => a?.Equals(b) ?? b is null;
-    public static bool operator !=(ElementId? a, ElementId? b) => !(a == b);
+    public static bool operator ==(ElementId a, ElementId b) => a?.Equals(b) ?? b is null;
+    public static bool operator !=(ElementId a, ElementId b) => !(a == b);
     public override string ToString() => Value.ToString(CultureInfo.InvariantCulture);
 }
 
@@ -35,16 +35,16 @@ public class Element
     public ElementId Id { get; set; } = ElementId.InvalidElementId;
     public string Name { get; set; } = string.Empty;
     public Document Document { get; internal set; } = null!;
-    public Category? Category { get; set; }
-    public Location? Location { get; set; }
+    public Category Category { get; set; }
+    public Location Location { get; set; }
     public ParameterSet Parameters { get; }
 
     /// <summary>The element's geometry, which get_Geometry hands out.</summary>
-    public GeometryElement? GeometryElement { get; set; }
+    public GeometryElement GeometryElement { get; set; }
 
-    public GeometryElement? get_Geometry(Options options) => GeometryElement;
+    public GeometryElement get_Geometry(Options options) => GeometryElement;
 
-    public Parameter? get_Parameter(BuiltInParameter parameter) =>
+    public Parameter get_Parameter(BuiltInParameter parameter) =>
         Parameters.FirstOrDefault(p => p.Id.Value == (long)parameter);
 
     public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
@@ -92,11 +92,11 @@ public class ForgeTypeId : IEquatable<ForgeTypeId>
 
     public string TypeId { get; }
 
-    public bool Equals(ForgeTypeId? other) => other is not null && other.TypeId == TypeId;
-    public override bool Equals(object? obj) => Equals(obj as ForgeTypeId);
+    public bool Equals(ForgeTypeId other) => other is not null && other.TypeId == TypeId;
+    public override bool Equals(object obj) => Equals(obj as ForgeTypeId);
     public override int GetHashCode() => TypeId.GetHashCode();
-    public static bool operator ==(ForgeTypeId? a, ForgeTypeId? b) => a?.Equals(b) ?? b is null;
-    public static bool operator !=(ForgeTypeId? a, ForgeTypeId? b) => !(a == b);
+    public static bool operator ==(ForgeTypeId a, ForgeTypeId b) => a?.Equals(b) ?? b is null;
+    public static bool operator !=(ForgeTypeId a, ForgeTypeId b) => !(a == b);
 }
 
 public static class SpecTypeId
@@ -135,7 +135,7 @@ public class Definition
 {
     private readonly ForgeTypeId dataType;
 
-    public Definition(string name, ForgeTypeId? dataType = null)
+    public Definition(string name, ForgeTypeId dataType = null)
     {
         Name = name;
         this.dataType = dataType ?? new ForgeTypeId(string.Empty);
@@ -149,9 +149,9 @@ public class Definition
 /// <summary>A value of an element; its storage type follows the value given (string, int, double, ElementId).</summary>
 public class Parameter
 {
-    private readonly object? value;
+    private readonly object value;
 
-    public Parameter(Definition? definition, object? value, BuiltInParameter? builtInParameter = null)
+    public Parameter(Definition definition, object value, BuiltInParameter? builtInParameter = null)
     {
         Definition = definition;
         this.value = value;
@@ -166,17 +166,17 @@ public class Parameter
         };
     }
 
-    public Definition? Definition { get; }
+    public Definition Definition { get; }
     public ElementId Id { get; set; }
     public Element Element { get; internal set; } = null!;
     public StorageType StorageType { get; }
     public bool HasValue => value != null;
 
-    public string? AsString() => value as string;
+    public string AsString() => value as string;
     public int AsInteger() => value is int i ? i : 0;
     public double AsDouble() => value is double d ? d : 0;
     public ElementId AsElementId() => value as ElementId ?? ElementId.InvalidElementId;
-    public string? AsValueString() => Convert.ToString(value, CultureInfo.InvariantCulture);
+    public string AsValueString() => Convert.ToString(value, CultureInfo.InvariantCulture);
 }
 
 public class ParameterSet : IEnumerable<Parameter>
@@ -215,12 +215,12 @@ public class LocationPoint : Location
 
 public class LocationCurve : Location
 {
-    public LocationCurve(Curve? curve)
+    public LocationCurve(Curve curve)
     {
         Curve = curve;
     }
 
-    public Curve? Curve { get; }
+    public Curve Curve { get; }
 }
 
 public enum FamilyPlacementType
@@ -241,13 +241,13 @@ public class Family : Element
 
 public class FamilySymbol : ElementType
 {
-    public FamilySymbol(Family? family, string name)
+    public FamilySymbol(Family family, string name)
     {
         Family = family;
         Name = name;
     }
 
-    public Family? Family { get; set; }
+    public Family Family { get; set; }
     public string FamilyName => Family?.Name ?? string.Empty;
 }
 
@@ -263,13 +263,13 @@ public class FamilyInstance : Element
     public XYZ FacingOrientation { get; set; } = new(0, 1, 0);
     public bool FacingFlipped { get; set; }
     public bool Mirrored { get; set; }
-    public Element? SuperComponent { get; set; }
-    public Element? Host { get; set; }
-    public Room? ToRoom { get; set; }
-    public Room? FromRoom { get; set; }
+    public Element SuperComponent { get; set; }
+    public Element Host { get; set; }
+    public Room ToRoom { get; set; }
+    public Room FromRoom { get; set; }
 
     /// <summary>The placed room of the document that holds the instance's location point.</summary>
-    public Room? Room => Location is LocationPoint point ? Document?.GetRoomAtPoint(point.Point) : null;
+    public Room Room => Location is LocationPoint point ? Document?.GetRoomAtPoint(point.Point) : null;
 
     public override ElementId GetTypeId() => Symbol.Id;
 }
@@ -285,7 +285,7 @@ public class Floor : Element
 
 public class ModelLine : Element
 {
-    public Curve? GeometryCurve { get; set; }
+    public Curve GeometryCurve { get; set; }
 }
 
 public class View : Element
@@ -300,7 +300,7 @@ public class View : Element
 
 public class OverrideGraphicSettings
 {
-    public Color? ProjectionLineColor { get; private set; }
+    public Color ProjectionLineColor { get; private set; }
     public int ProjectionLineWeight { get; private set; }
     public int SurfaceTransparency { get; private set; }
 

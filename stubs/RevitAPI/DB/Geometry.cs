@@ -326,7 +326,7 @@ public class TessellatedFace
 public class TessellatedShapeBuilder
 {
     private readonly List<TessellatedFace> faces = new();
-    private TessellatedShapeBuilderResult? result;
+    private TessellatedShapeBuilderResult result;
 
     public TessellatedShapeBuilderFallback Fallback { get; set; }
     public TessellatedShapeBuilderTarget Target { get; set; }
