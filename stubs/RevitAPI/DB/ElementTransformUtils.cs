@@ -40,7 +40,7 @@ public static class ElementTransformUtils
             Move(document.GetElement(id), p => plane.Origin + Reflect(p - plane.Origin), Reflect, true);
     }
 
-    private static void Move(Element? element, Func<XYZ, XYZ> point, Func<XYZ, XYZ> vector, bool mirror)
+    private static void Move(Element element, Func<XYZ, XYZ> point, Func<XYZ, XYZ> vector, bool mirror)
     {
         if (element?.Location is LocationPoint location)
             element.Location = new LocationPoint(point(location.Point));
