@@ -228,7 +228,7 @@ public class AddinTests : IDisposable
         Assert.False(placed.Any(p => p.Mirrored));
     }
 
-    /// <summary>The pane's CreateDiff, step by step: two floors, the upper one's chair moved and one added.</summary>
+    /// <summary>The pane's CreateDiff, step by step, on the current floor against another.</summary>
     static Diff CompareFloors(Document doc, Level current, Level other)
     {
         var filter = new FilterByCategory(AddinUtils.supportedCategories);
@@ -265,7 +265,7 @@ public class AddinTests : IDisposable
         var (doc, l0, l1, moved, added) = TwoFloors();
         Matching(ParameterMatching.All);
 
-        var diff = CompareFloors(doc, l0, l1);
+        var diff = CompareFloors(doc, l1, l0);
 
         Assert.Equal(added.Id, Assert.Single(diff.Added).ToElementId());
         Assert.Empty(diff.Removed);
@@ -400,14 +400,14 @@ public class AddinTests : IDisposable
         var lower = new FilterByCategory(AddinUtils.supportedCategories).GetAllInstancesFromDocument(doc, l0)[0];
 
         Matching(ParameterMatching.All);
-        var all = CompareFloors(doc, l0, l1);
+        var all = CompareFloors(doc, l1, l0);
         Assert.Contains(moved.Id, all.Added.Select(g => g.ToElementId()));
         Assert.Equal(lower, Assert.Single(all.Removed).ToElementId());
 
         foreach (var matching in new[] { ParameterMatching.None, ParameterMatching.SubSet })
         {
             Matching(matching);
-            var diff = CompareFloors(doc, l0, l1);
+            var diff = CompareFloors(doc, l1, l0);
             Assert.Empty(diff.Removed);
             Assert.DoesNotContain(moved.Id, diff.Added.Select(g => g.ToElementId()));
             Assert.Null(((DocumentGeometryBase)AddinUtils.CreateDocumentGeometries(doc, new List<ElementId> { moved.Id }, 0)[0]).Data);
