@@ -335,7 +335,9 @@ public class AddinTests : IDisposable
             SettingsManager.UpdateSettings(new Settings(ParameterMatching.All, 0.001, autoSuggest));
             Manager.OnControlledApplicationDocumentChanged(this, new DocumentChangedEventArgs(doc, operation, none, changed, none));
             Manager.OnControlledApplicationDocumentChanged(this, new DocumentChangedEventArgs(doc, operation, none, changed, none));
-            return ExternalEvent.RunQueued(app).Count(name => name == "SpaceFill Room Scan ExternalEvent");
+            // The scan handler runs here up to the pane, a WPF type that doesn't load on this
+            // machine: Revit would report that failure, and so does the stand-in's idle loop.
+            return ExternalEvent.RunQueued(app).Count(report => report.StartsWith("SpaceFill Room Scan ExternalEvent"));
         }
 
         Assert.Equal(1, Scans(UndoOperation.NoOperation, edit));
