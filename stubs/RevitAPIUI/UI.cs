@@ -1,6 +1,8 @@
 // Stand-in for Revit's API (Autodesk.Revit.UI): Revit can't be had here. Only the members the add-in
 // calls; the host's plain work (the external-event queue, the dockable panes) done for real.
+using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
 
 namespace Autodesk.Revit.UI;
 
@@ -12,6 +14,7 @@ public class UIDocument
     }
 
     public Document Document { get; }
+    public Selection.Selection Selection { get; } = new();
 }
 
 /// <summary>The running session: the application, the active document and the registered panes.</summary>
@@ -30,6 +33,11 @@ public class UIApplication
 
     /// <summary>The registered pane, or null when none is registered under the id.</summary>
     public DockablePane GetDockablePane(DockablePaneId id) => Panes.GetValueOrDefault(id);
+
+    /// <summary>Raised by Revit's idle loop (ExternalEvent.RunQueued here), with this session as sender.</summary>
+    public event EventHandler<IdlingEventArgs> Idling;
+
+    internal void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
 }
 
 /// <summary>The session as an application sees it at start-up.</summary>
@@ -37,10 +45,29 @@ public class UIControlledApplication
 {
     private readonly UIApplication application;
 
+    private readonly List<RibbonPanel> panels = new();
+
     public UIControlledApplication(UIApplication application)
     {
         this.application = application;
     }
+
+    public ControlledApplication ControlledApplication { get; } = new();
+
+    public event EventHandler<IdlingEventArgs> Idling
+    {
+        add => application.Idling += value;
+        remove => application.Idling -= value;
+    }
+
+    public RibbonPanel CreateRibbonPanel(string panelName)
+    {
+        var panel = new RibbonPanel(panelName);
+        panels.Add(panel);
+        return panel;
+    }
+
+    public List<RibbonPanel> GetRibbonPanels() => panels.ToList();
 
     /// <summary>Keeps the provider; the pane's content is built when the pane is first shown.</summary>
     public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
@@ -148,6 +175,7 @@ public class ExternalEvent
     /// <summary>Runs the queued handlers in order; returns one line per handler: its name, and its failure if it threw.</summary>
     public static List<string> RunQueued(UIApplication app)
     {
+        app.RaiseIdling();
         var report = new List<string>();
         while (true)
         {
@@ -176,4 +204,96 @@ public class ExternalEvent
 public static class TaskDialog
 {
     public static void Show(string title, string mainInstruction) => Console.WriteLine($"{title}: {mainInstruction}");
+}
+
+public enum Result
+{
+    Succeeded,
+    Cancelled,
+    Failed,
+}
+
+public interface IExternalApplication
+{
+    Result OnStartup(UIControlledApplication application);
+    Result OnShutdown(UIControlledApplication application);
+}
+
+public class ExternalCommandData
+{
+    public ExternalCommandData(UIApplication application)
+    {
+        Application = application;
+    }
+
+    public UIApplication Application { get; }
+}
+
+public interface IExternalCommand
+{
+    Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+}
+
+/// <summary>A ribbon panel: keeps the buttons added to it, in order.</summary>
+public class RibbonPanel
+{
+    private readonly List<RibbonItem> items = new();
+
+    internal RibbonPanel(string name)
+    {
+        Name = name;
+    }
+
+    public string Name { get; }
+
+    public RibbonItem AddItem(RibbonItemData itemData)
+    {
+        var data = (PushButtonData)itemData;
+        var button = new PushButton(data.Name, data.Text, data.AssemblyName, data.ClassName);
+        items.Add(button);
+        return button;
+    }
+
+    public IList<RibbonItem> GetItems() => items.ToList();
+}
+
+public abstract class RibbonItemData
+{
+    public string Name { get; protected init; }
+    public string Text { get; protected init; }
+}
+
+public class PushButtonData : RibbonItemData
+{
+    public PushButtonData(string name, string text, string assemblyName, string className)
+    {
+        Name = name;
+        Text = text;
+        AssemblyName = assemblyName;
+        ClassName = className;
+    }
+
+    public string AssemblyName { get; }
+    public string ClassName { get; }
+}
+
+public class RibbonItem
+{
+    public string Name { get; protected init; }
+    public string ItemText { get; protected init; }
+}
+
+/// <summary>A button that runs the command class it names.</summary>
+public class PushButton : RibbonItem
+{
+    internal PushButton(string name, string text, string assemblyName, string className)
+    {
+        Name = name;
+        ItemText = text;
+        AssemblyName = assemblyName;
+        ClassName = className;
+    }
+
+    public string AssemblyName { get; }
+    public string ClassName { get; }
 }

@@ -158,22 +158,8 @@ internal class SpaceSuggestionHandler : IExternalEventHandler
 
             // Only the first new unfurnished room gets suggestions per change; the others wait for
             // a later change.
-            var targetRoom = roomsFiltered.First().ToSimplified();
-            // The outline is made counter-clockwise and flattened onto XY before clustering and
-            // filling use it.
-            targetRoom.Finish.MakeCCW();
-            targetRoom.Finish.ProjectXY();
-
-            var roomClusters =
-                Commands.Interpolate.FillCommand.CreateRoomClusters(RevitUtils.GetDisplayPath(request.Doc),
-                    Manager.RevitRoomsSnapshot,
-                    targetRoom, chonk);
-
-            var layoutCandidates = new SpaceFill.Fill.Filler(roomClusters, targetRoom).Run();
-
-            var candidates = layoutCandidates.SelectMany(c => c).ToList();
-            Commands.Interpolate.FillCommand.GetFurnitureSymbolDrawings(candidates, request.Doc,
-                chonk.FamilySymbols);
+            var layoutCandidates = Commands.Interpolate.FillCommand.ProposeLayouts(request.Doc,
+                Manager.RevitRoomsSnapshot, roomsFiltered.First(), chonk, out var targetRoom);
 
             var pane = app.GetDockablePane(DockablePane.DockablePaneIdProvider.PaneId);
             // The pane is only opened when there are candidates; an already shown pane is still

@@ -340,3 +340,8 @@ public class Color
     public byte Green { get; }
     public byte Blue { get; }
 }
+
+/// <summary>The elements a command was run on.</summary>
+public class ElementSet : List<Element>
+{
+}
