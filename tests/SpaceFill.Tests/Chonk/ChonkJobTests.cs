@@ -71,9 +71,10 @@ public class ChonkJobTests
     [Fact]
     public void ArrayFinder_finds_copies_along_a_line()
     {
-        var array = ArrayFinder.Find1DArray(new IDocumentGeometry[] { Rect(4, 0), Rect(0, 0), Rect(6, 0), Rect(2, 0) });
+        // Copies are ordered along the line from the first given copy towards the second.
+        var array = ArrayFinder.Find1DArray(new IDocumentGeometry[] { Rect(2, 0), Rect(4, 0), Rect(0, 0), Rect(6, 0) });
 
-        Assert.Equal((1, 2, 4), (array.StartIndex, array.EndIndex, array.Count));
+        Assert.Equal((2, 3, 4), (array.StartIndex, array.EndIndex, array.Count));
         Assert.Equal(new Vector3d(6, 0, 0), array.TranslationStartToEnd);
         Assert.Null(ArrayFinder.Find1DArray(new IDocumentGeometry[] { Rect(0, 0) }));
         Assert.Null(ArrayFinder.Find1DArray(new IDocumentGeometry[] { Rect(0, 0), Tri(2, 0) }));
