@@ -8,7 +8,7 @@ using SpaceFill.Fill;
 using SpaceFill.Search;
 using Xunit;
 
-namespace SpaceFill.Tests.SpaceFill;
+namespace SpaceFill.Tests.Rooms;
 
 public class SpaceFillTests
 {
