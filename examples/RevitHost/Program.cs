@@ -37,7 +37,7 @@ Console.WriteLine($"Document changed (room \"{storage.Name}\" edited): {External
 
 Console.WriteLine("Idle loop runs the queued external events:");
 foreach (string line in ExternalEvent.RunQueued(uiApp))
-    Console.WriteLine($"  {line}");
+    Console.WriteLine($"  {line.TrimEnd()}");
 Console.WriteLine($"  App.CurrentUIApplication kept current: {App.CurrentUIApplication == uiApp}");
 
 Console.WriteLine($"OnShutdown: {app.OnShutdown(controlled)}");
