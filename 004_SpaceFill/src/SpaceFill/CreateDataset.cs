@@ -8,7 +8,7 @@ using Utils;
 namespace SpaceFill;
 
 /// <summary>
-/// Turns scanned rooms into the library's rooms and groups those into clusters of one shape.
+/// Turns scanned rooms into the library's rooms and groups those into clusters of one layout.
 /// </summary>
 public static class CreateDataset
 {
@@ -51,10 +51,11 @@ public static class CreateDataset
 	}
 
 	/// <summary>
-	/// Groups rooms whose interior angle sequences agree under some shift or reflection. Each room
-	/// joins the first cluster it fits, aligned by the variant whose segment lengths are closest to
-	/// the cluster's first room, ties going to the variant that puts more furniture at placements
-	/// the cluster already holds. A room from currentProjectPath counts as in the current project.
+	/// Groups rooms of one layout: under some shift or reflection their interior angle sequences
+	/// agree and their furniture placements are exactly the cluster's content. Each room joins the
+	/// first cluster it fits, aligned by the qualifying variant whose segment lengths are closest to
+	/// the cluster's first room; a room that fits none starts a cluster. A room from
+	/// currentProjectPath counts as in the current project.
 	/// </summary>
 	public static List<RoomCluster> ClusterUniqueRooms ( List<RevitRoomSimplified> rooms, string? currentProjectPath = null )
 	{
@@ -97,9 +98,9 @@ public static class CreateDataset
 
 		var referenceLengths = GetSegmentLengths ( group.Outlines[0] );
 		var variants = room.Finish.CreateShiftAndReflectionVariants ().ToList ();
+		var contentCount = group.Content.Sum ( static lookup => lookup?.Values.Sum ( static keys => keys.Count ) ?? 0 );
 		var bestIndex = -1;
 		var bestDeviation = double.MaxValue;
-		var bestShared = -1;
 		List<(int Corner, TransformNameKey Key)>? bestPlacements = null;
 
 		for ( var index = 0; index < variants.Count; index++ )
@@ -108,21 +109,20 @@ public static class CreateDataset
 			if ( !variant.GetInteriorAngles ().SameWithSameLength ( group.AngleSequence, Common.EqualDoubles, Globals.absoluteTolerance ) )
 				continue;
 
+			var placements = GetPlacements ( variant, room.Furniture );
+			if ( placements.Count != contentCount ||
+			     !placements.All ( placement => group.Content[placement.Corner] is { } lookup &&
+			                                    lookup.TryGetValue ( placement.Key.Name, out var keys ) &&
+			                                    keys.Contains ( placement.Key ) ) )
+				continue;
+
 			var lengths = GetSegmentLengths ( variant );
 			var deviation = lengths.Select ( ( length, segment ) => Math.Abs ( length / referenceLengths[segment] - 1 ) ).Sum ();
-			var placements = GetPlacements ( variant, room.Furniture );
-			var shared = placements.Count ( placement => group.Content[placement.Corner] is { } lookup &&
-			                                             lookup.TryGetValue ( placement.Key.Name, out var keys ) &&
-			                                             keys.Contains ( placement.Key ) );
 
-			var closer = deviation < bestDeviation - Globals.absoluteTolerance;
-			var tiedAndMoreShared = Math.Abs ( deviation - bestDeviation ) <= Globals.absoluteTolerance && shared > bestShared;
-
-			if ( closer || tiedAndMoreShared )
+			if ( deviation < bestDeviation - Globals.absoluteTolerance )
 			{
 				bestIndex = index;
 				bestDeviation = deviation;
-				bestShared = shared;
 				bestPlacements = placements;
 			}
 		}

@@ -194,8 +194,8 @@ public class AddinTests : IDisposable
 
         var clusters = FillCommand.CreateRoomClusters(RevitUtils.GetDisplayPath(doc), rooms, target, source);
 
-        var cluster = Assert.Single(clusters);
-        Assert.Equal(new[] { false, false, true }, cluster.Statistics.InCurrentProject.Order());
+        // The library's chair layout at two sizes, and this document's chair and desk.
+        Assert.Equal(new[] { new[] { false, false }, new[] { true } }, clusters.Select(c => c.Statistics.InCurrentProject));
         var candidates = new Filler(clusters, target).Run().SelectMany(c => c).ToList();
         Assert.NotEmpty(candidates);
         Assert.Contains(candidates, c => c.ContentElements.Any(e => e.Name == "Desk::::Pine"));

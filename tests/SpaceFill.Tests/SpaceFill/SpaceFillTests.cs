@@ -162,6 +162,26 @@ public class SpaceFillTests
 	}
 
 	[Fact]
+	public void ClustersHoldOneLayoutEachAtTheSizesItWasSeenAt ()
+	{
+		const string Sofa = "Sofa::::A", Lamp = "Lamp::::A";
+		var byCorner = Room ( Points ( 0, 0, 4, 0, 4, 3, 0, 3 ), "P1.rvt", null, Block ( new Point3d ( 0.5, 0.5, 0 ), X, Y, Z, Sofa ) );
+		var inMiddle = Room ( Points ( 0, 0, 4.2, 0, 4.2, 3.2, 0, 3.2 ), "P2.rvt", null,
+			Block ( new Point3d ( 2.1, 1.6, 0 ), X, Y, Z, Sofa ), Block ( new Point3d ( 0.3, 2.9, 0 ), X, Y, Z, Lamp ) );
+		var byCornerLarger = Room ( Points ( 10, 0, 14.4, 0, 14.4, 3.3, 10, 3.3 ), "P3.rvt", null, Block ( new Point3d ( 10.5, 0.5, 0 ), X, Y, Z, Sofa ) );
+
+		var clusters = CreateDataset.ClusterUniqueRooms ( [byCorner, inMiddle, byCornerLarger] );
+
+		Assert.Equal ( [2, 1], clusters.Select ( c => c.GetDocumentsCount () ) );
+		Assert.Equal ( [4, 4.4], clusters[0].Statistics.GlobalSegmentSizes[0] );
+		Assert.Equal ( [Sofa], clusters[0].Content.OfType<Dictionary<string, HashSet<TransformNameKey>>> ().SelectMany ( c => c.Values.SelectMany ( k => k ) ).Select ( k => k.Name ) );
+
+		var candidates = new Filler ( clusters, Room ( Points ( 0, 0, 4.2, 0, 4.2, 3.1, 0, 3.1 ), "", null ) ).Run ().SelectMany ( g => g ).ToList ();
+		Assert.NotEmpty ( candidates );
+		Assert.All ( candidates, c => Assert.Equal ( Sofa, Assert.Single ( c.ContentElements ).Name ) );
+	}
+
+	[Fact]
 	public void ScorePartsFollowNeighboursExampleLengthsAndCurrentProject ()
 	{
 		var clusters = CreateDataset.ClusterUniqueRooms ( Examples (), "P2.rvt" );

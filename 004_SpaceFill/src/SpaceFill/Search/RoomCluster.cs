@@ -1,8 +1,8 @@
 namespace SpaceFill.Search;
 
 /// <summary>
-/// Rooms of one shape: their statistics and, per corner k, each content name with the set of
-/// placements seen relative to anchor k (null for a corner without content).
+/// Rooms of one layout at several sizes: their statistics and, per corner k, each content name
+/// with the set of placements seen relative to anchor k (null for a corner without content).
 /// </summary>
 public class RoomCluster ( RoomClusterStatistics statistics, Dictionary<string, HashSet<TransformNameKey>>?[] content )
 {
