@@ -1,5 +1,6 @@
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
+using PluginUtils;
 using SpaceFillRevit2026.Commands;
 using SpaceFillRevit2026.Commands.Interpolate;
 using SpaceFillRevit2026.DockablePane;
@@ -30,6 +31,7 @@ namespace SpaceFillRevit2026
 
         public Result OnStartup(UIControlledApplication application)
         {
+            Utilities.EnsureAppDataFolderExistence(AppNames.SpaceFill);
             application.RegisterDockablePane(DockablePaneIdProvider.PaneId, "SpaceFill", new DockablePaneProvider());
             application.ControlledApplication.DocumentChanged += Manager.OnControlledApplicationDocumentChanged;
             application.Idling += OnIdling;

@@ -42,4 +42,14 @@ public class Document
             throw new InvalidOperationException("The document has no open transaction.");
         return document.Add(new FamilyInstance(symbol) { Location = new LocationPoint(location), Category = symbol.Category });
     }
+
+    /// <summary>
+    /// Places an instance as above at the point, on the level: it takes the level's id.
+    /// </summary>
+    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Level level, StructuralType structuralType)
+    {
+        FamilyInstance instance = NewFamilyInstance(location, symbol, structuralType);
+        instance.LevelId = level.Id;
+        return instance;
+    }
 }

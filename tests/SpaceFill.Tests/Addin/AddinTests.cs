@@ -25,14 +25,14 @@ using Vector3d = Rhino.Geometry.Vector3d;
 namespace SpaceFill.Tests.Addin;
 
 /// <summary>
-/// The add-in's jobs through its own code, on documents built with the Revit stand-in. The app-data
-/// folder (licence, settings, library, saved families) is a temporary folder: HOME is process-wide,
-/// so these run in the collection that keeps such tests apart.
+/// The add-in's jobs through its own code, on documents built with the Revit stand-in. Each test has
+/// its own temporary HOME for the app-data folder (licence, settings, library, saved families):
+/// HOME is process-wide, so these run in the collection that keeps such tests apart.
 /// </summary>
 [Collection("AppDataCollection")]
 public class AddinTests : IDisposable
 {
-    static readonly string AppData = Directory.CreateTempSubdirectory("spacefill-addin-").FullName;
+    readonly string AppData = Directory.CreateTempSubdirectory("spacefill-addin-").FullName;
     readonly string? home = Environment.GetEnvironmentVariable("HOME");
     readonly string? xdgConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
@@ -40,8 +40,10 @@ public class AddinTests : IDisposable
     {
         Environment.SetEnvironmentVariable("HOME", AppData);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-        Utilities.EnsureAppDataFolderExistence(AppNames.SpaceFill);
-        File.Delete(Utilities.GetLicensePath(AppNames.SpaceFill));
+        // The app-data folder (ApplicationData) is found only where it exists; the add-in's own
+        // folder in it is made when the add-in starts, as Revit starts it.
+        Directory.CreateDirectory(Path.Combine(AppData, ".config"));
+        new App().OnStartup(new UIControlledApplication(new UIApplication(new Autodesk.Revit.ApplicationServices.Application())));
     }
 
     public void Dispose()
@@ -226,6 +228,15 @@ public class AddinTests : IDisposable
         Near(P(-1, 0), placed[0].FacingOrientation);
         Near(P(5, 0), ((LocationPoint)placed[1].Location!).Point);
         Assert.False(placed.Any(p => p.Mirrored));
+
+        // In the plan view of an upper floor the layout stands on that level, in its room.
+        var upper = doc.Add(new Level { Name = "L1", Elevation = 12 });
+        doc.ActiveView = doc.Add(new View { GenLevel = upper });
+        AddSpace(doc, upper, -1, -1, 7, 4, "Office");
+        FillCommand.AddPickedCandidateToDoc(doc, library, candidate);
+        var onUpper = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Skip(2).ToList();
+        Near(P(2, 1, 12), ((LocationPoint)onUpper[0].Location!).Point);
+        Assert.All(onUpper, p => Assert.Equal((upper.Id, "Office"), (p.LevelId, p.Room?.Name)));
     }
 
     /// <summary>The pane's CreateDiff, step by step, on the current floor against another.</summary>
