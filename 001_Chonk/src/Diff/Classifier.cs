@@ -67,8 +67,7 @@ public class Classifier
 
 
     /// <summary>
-    /// First throws if a shared id has no geometry on either side, so every shared id must appear
-    /// in both arrays.
+    /// A shared id without a geometry on one side is left out; Run counts it as unchecked.
     /// </summary>
     private void AddSameIdGeometries(IDocumentGeometry[] external, IDocumentGeometry[] internals)
     {
@@ -77,8 +76,14 @@ public class Classifier
         for (var i = 0; i < doSameFromAlien.Count; i++)
         {
             var id = doSameFromAlien[i];
-            var incFromAlien = external.First(a => a.Id == id);
-            var incFromCurrent = internals.First(a => a.Id == id);
+            var incFromAlien = external.FirstOrDefault(a => a.Id == id);
+            var incFromCurrent = internals.FirstOrDefault(a => a.Id == id);
+
+            if (incFromAlien == null || incFromCurrent == null)
+            {
+                continue;
+            }
+
             AddOneToOneCluster(incFromAlien, incFromCurrent);
         }
     }
@@ -299,11 +304,16 @@ public class Classifier
 
 
     /// <summary>
-    /// Compares points pairwise by index, so the order of the points matters. It reads b by a's
-    /// length, so b needs at least as many points as a.
+    /// Compares points pairwise by index, so the order of the points matters. Different point
+    /// counts are never coincident.
     /// </summary>
     private static bool AreCoincident(IDocumentGeometry a, IDocumentGeometry b)
     {
+        if (a.DescriptorPoints.Length != b.DescriptorPoints.Length)
+        {
+            return false;
+        }
+
         for (var i = 0; i < a.DescriptorPoints.Length; i++)
         {
             var doPoint = a.DescriptorPoints[i];

@@ -34,7 +34,7 @@ namespace Chonk.DocumentGeometries
 
         public Match EqualsIsometrically(IDocumentGeometry other)
         {
-            return Compare(other, (a, b) => a.MatchValues(b));
+            return Compare(other, (a, b) => a.MatchValues(b, Globals.absoluteTolerance));
         }
 
 

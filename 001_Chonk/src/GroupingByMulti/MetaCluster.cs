@@ -52,13 +52,14 @@ public class MetaCluster
 
 
     /// <summary>
-    /// Returns false when some input position has no unused candidate left, which ends Create; a
-    /// position where no candidate fits stops the loop early and returns a partial match.
+    /// Returns false when there is no input position or some input position has no unused
+    /// candidate left, which ends Create; a position where no candidate fits stops the loop early
+    /// and returns a partial match.
     /// </summary>
     private bool TryGetValidMatchByDescriptor(List<Cluster> clusters, out ClusterState bestMatch, HashSet<int> excludedIndexes)
     {
         bestMatch = new ClusterState();
-
+        if (geometriesWithMoreThanOneDescriptorPoint.None()) return false;
 
         //the IndexOf(geometryPlace) are the cluster indexes, we need to covert it to geoemtry indexes
         for (int i = 0; i < geometriesWithMoreThanOneDescriptorPoint.Length; i++)

@@ -112,12 +112,12 @@ namespace Chonk.Matching
                 return;
             }
 
-            //After the first match, only follow nodes with as many edges as the best solution has at this depth
+            //After the first match, only follow nodes with as many edges as the first solution has at this depth
             if (!first)
             {
-                // After the first stop, Best holds the first path, so the node at this depth must
-                // have the same edge count as the node Best chose at this depth.
-                int degree = this.optonGraph.Nodes[this.Best.SelectedIndexes[this.selected.Count]].Edges.Count;
+                // After the first stop, firstSelected holds the first path, so the node at this
+                // depth must have the same edge count as the node that path chose at this depth.
+                int degree = this.optonGraph.Nodes[this.firstSelected[this.selected.Count]].Edges.Count;
                 remaining = remaining.Where(j => this.optonGraph.Nodes[j].Edges.Count == degree);
 
                 if (remaining.None())

@@ -58,9 +58,9 @@ namespace Chonk.Matching
             switch (indices.Count)
             {
                 case 1: return new();
-                // For a collinear set, each point after the first is stored as a parameter on the
-                // line through the first two distinct points, so the second independent point
-                // always gets 1.
+                // For a collinear set, each point after the first is stored as its signed distance
+                // from the first point along the line through the first two distinct points, so
+                // the second independent point gets the distance between the two.
                 case 2: return new(GetLineParameters(points, indices[0], indices[1]), DescriptorKind.Line, indices.Take(2).ToList());
             }
 
@@ -126,12 +126,12 @@ namespace Chonk.Matching
         private static double[] GetLineParameters(Point3d[] points, int startIndex, int endIndex)
         {
             var line = new Line(points[startIndex], points[endIndex]);
-            // The first point is left out because its parameter is always 0.
+            // The first point is left out because its distance is always 0.
             var parameters = new double[points.Length -1];
 
             for(var index = 1; index < points.Length;index++)
             {
-                parameters[index -1] = line.ClosestParameter(points[index]);
+                parameters[index -1] = line.ClosestParameter(points[index]) * line.Length;
             }
 
             return parameters;
@@ -276,14 +276,22 @@ namespace Chonk.Matching
 
         /// <summary>
         /// Compares X and Y directly and Z up to sign. The first Z that matches only when negated
-        /// fixes the set as mirrored, and every later Z must then match negated too.
+        /// fixes the set as mirrored, and every later Z must then match negated too; the first Z
+        /// that matches only directly fixes it as not mirrored, and every later Z must then match
+        /// directly.
         /// </summary>
         internal static Match MatchDescriptors(double[] descriptorA, double[] descriptorB, double tolerance)
         {
-            // Any values left over after the last whole group of 3 are ignored, and descriptorB
-            // must be at least as long as descriptorA.
+            // Any values left over after the last whole group of 3 are ignored. Descriptors of
+            // different lengths never match.
+            if(descriptorA.Length != descriptorB.Length)
+            {
+                return new();
+            }
+
             var pointCount = descriptorA.Length / ValuesPerPoint;
             var mirrored = false;
+            var direct = false;
 
             for(var index = 0; index < pointCount;index++)
             {
@@ -312,7 +320,7 @@ namespace Chonk.Matching
                 {
                     if(!Common.EqualDoubles(valueA, valueB, tolerance))
                     {
-                        if(Common.EqualDoubles(valueA, -valueB, tolerance))
+                        if(!direct && Common.EqualDoubles(valueA, -valueB, tolerance))
                         {
                             mirrored = true;
                         }
@@ -320,6 +328,10 @@ namespace Chonk.Matching
                         {
                             return new();
                         }
+                    }
+                    else if(!Common.EqualDoubles(valueA, -valueB, tolerance))
+                    {
+                        direct = true;
                     }
                 }
             }
@@ -353,7 +365,7 @@ namespace Chonk.Matching
             kind = DescriptorKind.Empty;
         }
 
-        internal Match MatchValues(Descriptor2 other)
+        internal Match MatchValues(Descriptor2 other, double tolerance)
         {
             // Descriptors of different kinds never match, even if their values could be compared.
             if(GetKind() != other.GetKind())
@@ -366,12 +378,12 @@ namespace Chonk.Matching
                 case DescriptorKind.Empty:
                     return new(true);
                 case DescriptorKind.Line:
-                    return new(GetValues().SameWithSameLength(other.GetValues(), Common.EqualDoubles, Globals.absoluteTolerance));
+                    return new(GetValues().SameWithSameLength(other.GetValues(), Common.EqualDoubles, tolerance));
                 case DescriptorKind.Planar:
-                    return new(GetValues().Same(other.GetValues(), Common.EqualDoubles, Globals.absoluteTolerance));
+                    return new(GetValues().SameWithSameLength(other.GetValues(), Common.EqualDoubles, tolerance));
             }
 
-            return PointDescriptors.MatchDescriptors(GetValues(), other.GetValues(), Globals.absoluteTolerance);
+            return PointDescriptors.MatchDescriptors(GetValues(), other.GetValues(), tolerance);
         }
 
         internal Match MatchScaled(Descriptor2 other)
@@ -389,8 +401,9 @@ namespace Chonk.Matching
                 case DescriptorKind.Empty:
                     return new(true, scale: 1);
                 case DescriptorKind.Line:
-                    // Line descriptors hold a distance first, so the scale is the ratio of the two
-                    // first values. A zero value in other divides by zero.
+                    // Line descriptors hold distances along the line, the second point's first, so
+                    // the scale is the ratio of the two first values. A zero value in other divides
+                    // by zero.
                     scale = GetValues()[0] / other.GetValues()[0];
                     scaledValues = VectorScaling.mg(other.GetValues(), scale);
                     return new(GetValues().SameWithSameLength(scaledValues, Common.EqualDoubles, Globals.absoluteTolerance), scale: scale);
@@ -427,9 +440,9 @@ namespace Chonk.Descriptors.SpaceCoordinates
     {
         public static Match FindMatch(Point3d[] pointsGeometryA, Point3d[] pointsGeometryB, double tolerance)
         {
-            var a = Matching.PointDescriptors.CreateDescriptor(pointsGeometryA).GetValues();
-            var b = Matching.PointDescriptors.CreateDescriptor(pointsGeometryB).GetValues();
-            return Matching.PointDescriptors.MatchDescriptors(a, b, tolerance);
+            var a = Matching.PointDescriptors.CreateDescriptor(pointsGeometryA);
+            var b = Matching.PointDescriptors.CreateDescriptor(pointsGeometryB);
+            return a.MatchValues(b, tolerance);
         }
 
         public static Match FindMatch(double[] descriptorA, double[] descriptorB, double tolerance)

@@ -188,7 +188,7 @@ public partial class ObjectGraph
     private void GroupByObjTypeAccTol()
     {
         //Compares edge by its end nodes.
-        int max = ObjGraph!.Nodes.Max(node => node.Index);
+        int max = ObjGraph!.Nodes.Select(node => node.Index).DefaultIfEmpty().Max();
         for (int i = 0; i < ObjGraph.Edges.Count; i++) MarkEdgeCategoryByObjType(max, i);
     }
 

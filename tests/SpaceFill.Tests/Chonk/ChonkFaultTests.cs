@@ -3,8 +3,10 @@ using Chonk.Diff;
 using Chonk.ArraySearch;
 using Chonk.DocumentGeometries;
 using Chonk.GroupingByMulti;
+using Chonk.Matching;
 using Chonk.Search;
 using Rhino.Geometry;
+using Utils.Graph;
 using Xunit;
 using static SpaceFill.Tests.Chonk.Shapes;
 using SC = Chonk.Descriptors.SpaceCoordinates;
@@ -28,6 +30,13 @@ public class ChonkFaultTests
         var frame = Block("A", Frame(P(0, 0), Vector3d.XAxis, Vector3d.YAxis));
         var spatial = frame.EqualsUniformlyScaled(Block("A", frame.DescriptorPoints.Map(p => P(9 - 2 * p.Y, 9 + 2 * p.X, 2 * p.Z))));
         Assert.Equal((true, 0.5), (spatial.Same, spatial.Scale));
+        var collinear = Poly(P(0, 0), P(1, 0), P(3, 0)).EqualsUniformlyScaled(Poly(P(5, 5), P(5, 7), P(5, 11)));
+        Assert.Equal((true, 0.5), (collinear.Same, collinear.Scale));
+        // Point sets are matched by their own kind of descriptor, and different lengths never match.
+        Assert.True(SC.Utils.FindMatch(new[] { P(0, 0) }, new[] { P(3, 4) }, 0.01).Same);
+        Assert.False(SC.Utils.FindMatch(new[] { P(0, 0), P(1, 0) }, new[] { P(0, 0), P(2, 0) }, 0.01).Same);
+        Assert.False(SC.Utils.FindMatch(Rect(0, 0).DescriptorPoints, new[] { P(0, 0), P(1, 0), P(1, 1), P(0, 5) }, 0.01).Same);
+        Assert.False(SC.Utils.FindMatch(new[] { 0, 0, 1.0 }, new[] { 0, 0, 1.0, 5, 5, 5 }, 0.01).Same);
     }
 
     [Fact]
@@ -76,6 +85,8 @@ public class ChonkFaultTests
         // Once one Z matched only negated, every later Z must too.
         Assert.True(SC.Utils.FindMatch(new[] { 0, 0, 1.0, 1, 0, 2 }, new[] { 0, 0, -1.0, 1, 0, -2 }, 0.01).Mirror);
         Assert.False(SC.Utils.FindMatch(new[] { 0, 0, 1.0, 1, 0, 2 }, new[] { 0, 0, -1.0, 1, 0, 2 }, 0.01).Same);
+        // Once one Z matched only directly, every later Z must too.
+        Assert.False(SC.Utils.FindMatch(new[] { 0, 0, 1.0, 1, 0, 2 }, new[] { 0, 0, 1.0, 1, 0, -2 }, 0.01).Same);
     }
 
     [Fact]
@@ -113,5 +124,34 @@ public class ChonkFaultTests
         IDocumentGeometry[] pointsCurrent = { new DocumentGeometryPoint(new[] { P(0, 3) }, Guid.NewGuid()), new DocumentGeometryPoint(new[] { P(1, 3) }, Guid.NewGuid()) };
         diff = new Classifier().Run(pointsExternal, pointsCurrent, pointsExternal.Select(x => x.Id).ToHashSet(), pointsCurrent.Select(x => x.Id).ToHashSet());
         Assert.Equal((2, 2), (diff.Removed.Count, diff.Added.Count));
+    }
+
+    [Fact]
+    public void Classifier_leaves_shared_ids_without_geometry_unchecked_and_tells_point_counts_apart()
+    {
+        var a = Rect(0, 0); var missing = Rect(10, 0);
+        a.External = missing.External = true;
+        // The same id edited to hold one more corner, the old corners left in place.
+        var edited = new DocumentGeometryPolygon(new[] { P(0, 0), P(1, 0), P(1, 1), P(0, 1), P(0, 0.5) }, a.Id);
+        HashSet<Guid> Ids() => new() { a.Id, missing.Id };
+        var diff = new Classifier().Run(new IDocumentGeometry[] { a, missing }, new IDocumentGeometry[] { edited }, Ids(), Ids());
+
+        Assert.Equal(a.Id, Assert.Single(diff.Changed).Source);
+        Assert.Empty(diff.UnChanged);
+        Assert.Equal((0, 1), (diff.UnCheckedInExternal, diff.UnCheckedInCurrent));
+    }
+
+    [Fact]
+    public void SubtreeSearch_keeps_to_the_first_path_after_a_shorter_best()
+    {
+        // Fragments by edge count and weight; 2 overlaps 0 and 1. The first path is 0, 1; then 2
+        // alone explains as much for less, and 3, 4 is a path as long as the first.
+        Fragment F(int edges, double weight) => new(Transform.Identity, Enumerable.Range(0, edges).Select(i => new Edge(i, i)).ToList()) { Weight = weight };
+        var graph = new UndirectedGraph<Fragment, Edge>(new[] { F(2, 5), F(2, 5), F(4, 1), F(2, 5), F(2, 5) }, new[] { new Edge(0, 2), new Edge(1, 2) });
+        var search = new SubtreeSearch(graph, 4);
+
+        search.Search();
+
+        Assert.Equal(new[] { 2 }, search.Best!.SelectedIndexes);
     }
 }

@@ -102,6 +102,7 @@ public class ChonkJobTests
         Assert.False(clusters[0].Mirror);
         Assert.Equal(new[] { 4, 5 }, clusters[1].Indexes);
         Assert.True(clusters[1].Mirror);
+        Assert.Empty(new MetaCluster(new ClusterByDescriptorCreator(all, Array.Empty<Guid>())).Create());
         var transforms = TransformCreation.CreateTransforms(creator, clusters, Point3d.Origin).ToArray();
         foreach (var (transform, cluster) in transforms.Zip(clusters))
         {
