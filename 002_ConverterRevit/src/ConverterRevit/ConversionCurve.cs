@@ -63,8 +63,8 @@ public static class ConversionCurve
         }
         else if (curveType == typeof(Arc))
         {
-            // A closed arc is a full circle, sent as center, start point and one point on the
-            // circle.
+            // A closed arc is a full circle, sent as center, start point and the point a third of
+            // the way round.
             if (curve.IsClosed)
             {
                 var arc = (Arc)curve;
@@ -73,7 +73,7 @@ public static class ConversionCurve
                 {
                     arc.Center,
                     arc.GetEndPoint(0),
-                    arc.Evaluate((arc.GetEndParameter(0) + arc.GetEndParameter(1))/3, true)
+                    arc.Evaluate(1d / 3, true)
                 };
                 
                 newGeometry = new DocumentGeometryCurve(

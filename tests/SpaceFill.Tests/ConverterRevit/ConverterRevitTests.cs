@@ -109,7 +109,7 @@ public class ConverterRevitTests
         Assert.Equal(new[] { GeometryType.Circle }, circle.GeometryTypes);
         Near(new Point3d(1, 1, 0), circle.DescriptorPoints[0]);
         Near(new Point3d(3, 1, 0), circle.DescriptorPoints[1]);
-        Assert.Equal(2, circle.DescriptorPoints[2].DistanceTo(new Point3d(1, 1, 0)), 9);
+        Near(new Point3d(1 + 2 * Math.Cos(2 * Math.PI / 3), 1 + 2 * Math.Sin(2 * Math.PI / 3), 0), circle.DescriptorPoints[2]);
 
         Assert.Null(Convert(new OtherLine()));
         Assert.Null(Convert(null));
