@@ -191,8 +191,9 @@ namespace SpaceFillRevit2026.DockablePane
 
         private void DockablePane_Unloaded(object sender, RoutedEventArgs e)
         {
-            // Clear highlights when the pane is closed
-            ClearAllHighlights();
+            // Clear highlights when the pane is closed, through the external event, since a
+            // transaction can only start in Revit's API context.
+            clearHighlightsEvent.Raise();
         }
 
         private UIApplication GetUIApplication()
@@ -206,9 +207,10 @@ namespace SpaceFillRevit2026.DockablePane
             if (uiApp?.ActiveUIDocument?.Document == null)
                 return;
             View currentActiveView = uiApp.ActiveUIDocument.Document.ActiveView;
-            // After a view switch the tracked IDs are dropped without resetting their overrides.
-            // Colours applied in the earlier view stay until ForceClearAllHighlights runs or a
-            // compare is repeated there.
+            // While highlights are tracked, lastActiveView stays the view they were applied in, so
+            // clearing them (the button, closing the pane, the next compare) resets them there.
+            if (comparisonHighlightedIds.Count > 0)
+                return;
             if (lastActiveView != null && lastActiveView.Id != currentActiveView.Id)
             {
                 // Update ClearHighlightsButton state when switching views
@@ -230,9 +232,9 @@ namespace SpaceFillRevit2026.DockablePane
             try
             {
                 Document doc = uiApp.ActiveUIDocument.Document;
-                // Unloaded is a UI event, not a Revit external event. Starting a transaction here
-                // throws when no API context is active, and the outer catch then leaves the
-                // highlights in place without any message.
+                // Starting a transaction here throws when no API context is active, and the outer
+                // catch then leaves the highlights in place without any message; so closing the
+                // pane (a UI event) clears through clearHighlightsEvent instead.
                 using (Transaction transaction = new Transaction(doc, "Clear All Highlights"))
                 {
                     transaction.Start();
@@ -404,7 +406,7 @@ namespace SpaceFillRevit2026.DockablePane
                 using (Transaction transaction = new Transaction(doc, "Clear Highlights"))
                 {
                     transaction.Start();
-                    ClearComparisonHighlights(activeView);
+                    ClearComparisonHighlights(lastActiveView ?? activeView);
                     transaction.Commit();
                 }
                 UpdateUI($"Highlights cleared.");
@@ -417,9 +419,9 @@ namespace SpaceFillRevit2026.DockablePane
 
         public void ExecuteCompareFloors(UIApplication uiApp)
         {
-            // Both levels come from UI state captured before the event was raised. If the document
-            // changed in the meantime, they may belong to a different document than uiApp's.
-            if (selectedComparisonLevel == null || currentLevel == null)
+            // Both levels come from UI state captured before the event was raised. Levels of
+            // another document than uiApp's (floors not refreshed after a switch) are not used.
+            if (selectedComparisonLevel == null || currentLevel == null || !currentLevel.Document.Equals(uiApp.ActiveUIDocument?.Document))
             {
                 UpdateUI("No comparison floor selected or current floor not found.");
                 return;
@@ -429,6 +431,8 @@ namespace SpaceFillRevit2026.DockablePane
             {
                 Document doc = uiApp.ActiveUIDocument.Document;
                 View activeView = doc.ActiveView;
+                View highlightedView = lastActiveView ?? activeView;
+                List<ElementId> highlightedIds = comparisonHighlightedIds.ToList();
                 lastActiveView = activeView;
                 FilterByCategory filter =
                     new FilterByCategory(Utils.supportedCategories);
@@ -441,16 +445,14 @@ namespace SpaceFillRevit2026.DockablePane
                     {
                         // Earlier highlights are cleared inside the same transaction, so if the
                         // compare fails, the rollback also restores the old colours.
-                        ClearComparisonHighlights(activeView);
+                        ClearComparisonHighlights(highlightedView);
 
                         Diff diff = CreateDiff(doc, filter);
 
                         List<ElementId> addedElementIds = diff.Added.Select(guid => guid.ToElementId()).ToList();
                         List<ElementId> removedElementIds = diff.Removed.Select(guid => guid.ToElementId()).ToList();
-                        // Both ends (Target and Source) of each isometric pair are collected, so
-                        // this count is twice the number of pairs. The scaled list below takes only
-                        // Target, and HighlightDiffElements never colours it; it appears only in
-                        // the result text.
+                        // Both ends (Target and Source) of each isometric pair are coloured; the
+                        // scaled list below takes only Target. The result text counts pairs.
                         List<ElementId> inferredIsometricElementIds = diff.InferredIsometricallyTransformed.Select(dt => dt.Target.ToElementId()).ToList();
                         inferredIsometricElementIds.AddRange(diff.InferredIsometricallyTransformed.Select(dt => dt.Source.ToElementId()).ToList());
                         List<ElementId> inferredScaledElementIds = diff.InferredUniformlyScaledTransformed.Select(dt => dt.Target.ToElementId()).ToList();
@@ -459,7 +461,7 @@ namespace SpaceFillRevit2026.DockablePane
                         string resultText = $"Comparison between {currentLevel.Name} and {selectedComparisonLevel.Name}:\n" +
                                            $"• Added elements: {addedElementIds.Count}\n" +
                                            $"• Removed elements: {removedElementIds.Count}\n" +
-                                           $"• Inferred isometric transforms: {inferredIsometricElementIds.Count}\n" +
+                                           $"• Inferred isometric transforms: {diff.InferredIsometricallyTransformed.Count}\n" +
                                            $"• Inferred scaled transforms: {inferredScaledElementIds.Count}";
 
                         UpdateUI(resultText);
@@ -475,10 +477,12 @@ namespace SpaceFillRevit2026.DockablePane
                     catch (Exception ex)
                     {
                         UpdateUI($"Error comparing floors: {ex.Message}");
-                        // The transaction is rolled back rather than committed. IDs that
-                        // HighlightDiffElements already added stay in comparisonHighlightedIds
-                        // even though their overrides were undone.
+                        // The transaction is rolled back rather than committed, which restores the
+                        // earlier highlights, so their tracking is restored with them.
                         transaction.RollBack();
+                        comparisonHighlightedIds = highlightedIds;
+                        lastActiveView = highlightedView;
+                        Dispatcher.Invoke(() => ClearHighlightsButton.IsEnabled = comparisonHighlightedIds.Count > 0);
                     }
                 }
             }
@@ -559,8 +563,8 @@ namespace SpaceFillRevit2026.DockablePane
                 catch { /* Skip invalid elements */ }
             }
 
-            // Apply blue overrides to inferred elements
-            foreach (ElementId elementId in inferredIsometricElementIds)
+            // Apply blue overrides to inferred elements, isometric and scaled
+            foreach (ElementId elementId in inferredIsometricElementIds.Concat(inferredScaledElementIds))
             {
                 try
                 {
@@ -1017,11 +1021,10 @@ namespace SpaceFillRevit2026.DockablePane
 
             try
             {
-                // For type parameters, an element with no type falls back to the element itself.
-                // Its instance parameters then show up a second time under a "[Type]" key.
+                // For type parameters, an element with no type has none.
                 Element targetElement = typeParameters ?
                     (element.GetTypeId() != ElementId.InvalidElementId ?
-                        element.Document.GetElement(element.GetTypeId()) : element) :
+                        element.Document.GetElement(element.GetTypeId()) : null) :
                     element;
 
                 if (targetElement == null) return parameters;

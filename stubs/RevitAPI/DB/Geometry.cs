@@ -331,11 +331,18 @@ public class TessellatedShapeBuilder
 {
     private readonly List<TessellatedFace> faces = new();
     private TessellatedShapeBuilderResult result;
+    private bool faceSetOpen;
 
     public TessellatedShapeBuilderFallback Fallback { get; set; }
     public TessellatedShapeBuilderTarget Target { get; set; }
 
-    public void AddFace(TessellatedFace face) => faces.Add(face);
+    public void OpenConnectedFaceSet(bool isSolid) => faceSetOpen = true;
+
+    public void CloseConnectedFaceSet() => faceSetOpen = false;
+
+    /// <summary>As in Revit, a face is added only to an open connected face set.</summary>
+    public void AddFace(TessellatedFace face) =>
+        faces.Add(faceSetOpen ? face : throw new InvalidOperationException("No connected face set is open."));
 
     public void Build()
     {

@@ -135,10 +135,16 @@ public class AddinTests : IDisposable
         var chair = AddType(doc, "Chair", "Oak");
         AddItem(doc, chair, l0, P(1, 1));
         AddItem(doc, AddType(doc, "Table", "Pine"), l0, P(6, 1));
+        // A room whose base lies 1 above its level is not found at the level's height: left out.
+        var l2 = doc.Add(new Level { Name = "L2", Elevation = 20 });
+        var loftLoop = Loops(Rect(0, 0, 4, 3, 21));
+        doc.get_PlanTopology(l2).Circuits.Add(new PlanCircuit(loftLoop, loftLoop));
+        var loft = doc.Add(new Room("Loft") { CenterBoundary = loftLoop, FinishBoundary = loftLoop, Location = new LocationPoint(P(1, 1, 21)), LevelId = l2.Id });
 
         var spaces = InterpolateCommand.CreateSpaces(doc);
 
         Assert.Empty(spaces[l1.Id]);
+        Assert.Empty(spaces[l2.Id]);
         var rooms = spaces[l0.Id];
         Assert.Equal(2, rooms.Count);
         var k = rooms.Single(r => r.Name == "Kitchen");
@@ -156,7 +162,7 @@ public class AddinTests : IDisposable
         Assert.Null(temporary.Id);
         Assert.Equal("Table::::Pine", Assert.IsType<DocumentGeometryBlockInstance>(Assert.Single(temporary.Furniture)).Name);
         Assert.Equal(new[] { 0, 13.44, 13.44, 13.44 }, temporary.AverageAreaConnectingRoomOnSegments.Order().Select(a => Math.Round(a, 9)));
-        Assert.Equal(kitchen, Assert.Single(new FilteredElementCollector(doc).OfClass(typeof(Room))));
+        Assert.Equal(new[] { kitchen, loft }, new FilteredElementCollector(doc).OfClass(typeof(Room)));
     }
 
     [Fact]
@@ -404,6 +410,8 @@ public class AddinTests : IDisposable
         Assert.Equal(1, set.Area(), 9);
         Assert.All(set.Points, p => Assert.InRange(p.X, 10 - 1e-9, 11 + 1e-9));
         Assert.Empty(Outlines.GetTopOutlinesForSymbol(doc, "Sofa", "Missing"));
+        AddType(doc, "Set", "NestedRug", new GeometryInstance(new GeometryElement(new[] { mesh }), shifted));
+        Assert.All(Assert.Single(Outlines.GetTopOutlinesForSymbol(doc, "Set", "NestedRug")).Points, p => Assert.InRange(p.X, 10 - 1e-9, 11 + 1e-9));
     }
 
     [Fact]

@@ -55,6 +55,9 @@ namespace SpaceFillRevit2026.Commands.Interpolate
                             var uv = circuit.GetPointInside();
                             var xyz1 = new XYZ(uv.U, uv.V, lv.Elevation);
                             Room room1 = doc.GetRoomAtPoint(xyz1);
+                            // A room whose base lies above its level holds no point at the level's
+                            // height; it is left out and the scan goes on.
+                            if (room1 == null) continue;
                             // Instances mapped to this room by MapFurnitureByRoom are passed in as
                             // its furniture. A room with none gets an empty list.
                             var doors = furnitureMap.TryGetValue(room1.Id, out var existingDoors) ? existingDoors : new List<FamilyInstance>();

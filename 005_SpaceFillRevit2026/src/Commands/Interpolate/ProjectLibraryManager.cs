@@ -78,14 +78,21 @@ internal static class ProjectLibraryManager
         Autodesk.Revit.ApplicationServices.Application app)
     {
         var otherDoc = app.OpenDocumentFile(documentPath);
-        var spacesOtherDocument = InterpolateCommand.CreateSpaces(otherDoc, null)
-            .SelectMany(r => r.Value).ToList();
-        // ToList forces the lazy iterator to run now, because it needs otherDoc, which is closed
-        // on the next line.
-        var furnitureSymbolsOtherDocument = GetFurnitureSymbols(spacesOtherDocument, otherDoc).ToList();
-        // The document is closed without saving. Any spaces created in it are not kept.
-        otherDoc.Close(false);
-        return Tuple.Create(spacesOtherDocument, furnitureSymbolsOtherDocument.ToList());
+        try
+        {
+            var spacesOtherDocument = InterpolateCommand.CreateSpaces(otherDoc, null)
+                .SelectMany(r => r.Value).ToList();
+            // ToList forces the lazy iterator to run now, because it needs otherDoc, which is
+            // closed when this returns.
+            var furnitureSymbolsOtherDocument = GetFurnitureSymbols(spacesOtherDocument, otherDoc).ToList();
+            return Tuple.Create(spacesOtherDocument, furnitureSymbolsOtherDocument.ToList());
+        }
+        finally
+        {
+            // The document is closed without saving, also when reading it fails. Any spaces
+            // created in it are not kept.
+            otherDoc.Close(false);
+        }
     }
 
     private static IEnumerable<FamilySymbolData> GetFurnitureSymbols(List<RevitRoom> spacesOtherDocument,

@@ -81,6 +81,8 @@ namespace SpaceFillRevit2026.Commands.Interpolate.Rendering
             for (var i = 0; i < m.Vertices.Count; i++)
                 pts.Add(t.OfPoint(m.Vertices[i]));
 
+            // Faces are added only inside an open connected face set.
+            b.OpenConnectedFaceSet(false);
             for (var i = 0; i < m.NumTriangles; i++)
             {
                 var tr = m.get_Triangle(i);
@@ -90,6 +92,7 @@ namespace SpaceFillRevit2026.Commands.Interpolate.Rendering
                 var face = new TessellatedFace(new List<XYZ> { v0, v1, v2 }, ElementId.InvalidElementId);
                 b.AddFace(face);
             }
+            b.CloseConnectedFaceSet();
 
             b.Build();
             foreach (var g in b.GetBuildResult().GetGeometricalObjects())
