@@ -226,7 +226,7 @@ namespace SpaceFillUI
             var viewModel = canvas?.DataContext as ClusterViewModel;
             if (canvas == null)
                 return;
-            var secondspeerloop = viewModel.InterpolationPolygons.Count / 30;
+            var secondspeerloop = viewModel.InterpolationPolygons.Count / 30.0;
             StartInterpolationPreview(canvas, viewModel, smooth: true, secondsPerLoop: secondspeerloop);
         }
 

@@ -32,7 +32,7 @@ namespace PluginUtils.ErrorLogging
 
 			try
             {
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 client.Timeout = TimeSpan.FromSeconds(10);
 
                 var errorLog = new ErrorPackage(msg);
