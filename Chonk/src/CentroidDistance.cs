@@ -67,18 +67,17 @@ namespace Chonk
 
             for (int i = 0; i < points.Length; i++)
             {
-                Point3d polyLinePoint = points[i];
-                averageX += polyLinePoint.X;
-                averageY += polyLinePoint.Y;
-                averageZ += polyLinePoint.Z;
+                Point3d point = points[i];
+                averageX += point.X;
+                averageY += point.Y;
+                averageZ += point.Z;
             }
             // Dividing by a zero length yields NaN coordinates rather than throwing.
             double averageXFinal = averageX / points.Length;
             double averageYFinal = averageY / points.Length;
             double averageZFinal = averageZ / points.Length;
 
-            Point3d centroid = new Point3d(averageXFinal, averageYFinal, averageZFinal);
-            return centroid;
+            return new Point3d(averageXFinal, averageYFinal, averageZFinal);
         }
     }
 }

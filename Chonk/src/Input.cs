@@ -34,10 +34,9 @@ namespace Chonk
 		/// </summary>
 		internal Point3d[][] GetGeometryPoints()
 		{
-            Point3d[][] points = PointDescriptors
+            return PointDescriptors
 				.GetDescriptorPointSets(
 					SelectInputGeometries().ToArray());
-			return points;
 		}
 		/// <summary>
 		/// Follows InputGeometryIndexes, so an empty index array selects nothing.

@@ -73,24 +73,24 @@ namespace Chonk.ArraySearch
             var parameters = points.Select(line.ClosestParameter).ToArray();
             // Any reference point farther than absolute tolerance from the line rules out a
             // straight array.
-            var greaterThanZero = Enumerable.Range(0, parameters.Length)
+            var anyOffLine = Enumerable.Range(0, parameters.Length)
                 .Select(index => line.PointAt(parameters[index]).DistanceTo(points[index]))
                 .Any(a => a > Globals.absoluteTolerance);
 
-            if(greaterThanZero)
+            if(anyOffLine)
             {
                 return null;
             }
 
             // Sorting by line parameter puts the copies in order along the line; the first and
             // last give the end copies.
-            var toReturn = Enumerable.Select(parameters, (a, b) => new {Param = a, Index = b})
+            var orderedIndexes = Enumerable.Select(parameters, (a, b) => new {Param = a, Index = b})
                                 .OrderBy(a => a.Param)
                                 .Select(a => a.Index).ToArray();
-            var translation = documentGeometries[toReturn.Last()].DescriptorPoints[0]
-                              - documentGeometries[toReturn.First()].DescriptorPoints[0];
+            var translation = documentGeometries[orderedIndexes.Last()].DescriptorPoints[0]
+                              - documentGeometries[orderedIndexes.First()].DescriptorPoints[0];
             // Count is every input item; the spacing between copies is not checked to be even.
-            return new(toReturn.First(), toReturn.Last(), length, translation);
+            return new(orderedIndexes.First(), orderedIndexes.Last(), length, translation);
         }
     }
 }

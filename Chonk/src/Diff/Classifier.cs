@@ -43,7 +43,7 @@ public class Classifier
         var lengthExternal = idsExternal.Count;
         var lengthCurrent = idsInternal.Count;
         // Objects sharing an id are paired directly and kept out of descriptor clustering.
-        sameIds = idsInternal.Intersect(idsExternal).Select(a => a).ToHashSet();
+        sameIds = idsInternal.Intersect(idsExternal).ToHashSet();
         internalIds.ExceptWith(sameIds);
         externalIds.ExceptWith(sameIds);
         Diff = new Diff();
@@ -118,31 +118,31 @@ public class Classifier
     /// </summary>
     private DocumentPair CreateDocumentPair(ClusterByDescriptor cluster)
     {
-        var do1 = DocumentGeometries.SelectByIndexes(cluster.GeometryIndexes()).ToList();
-        var doExternals = do1.Where(a => a.External).ToList();
-        var doInternals = do1.Where(a => !a.External).ToList();
+        var clusterGeometries = DocumentGeometries.SelectByIndexes(cluster.GeometryIndexes()).ToList();
+        var doExternals = clusterGeometries.Where(a => a.External).ToList();
+        var doInternals = clusterGeometries.Where(a => !a.External).ToList();
         // Holds indexes of internal objects already paired as coincident, so each one pairs with
         // at most one external object.
-        var hs = new HashSet<int>();
+        var pairedInternalIndexes = new HashSet<int>();
 
         for (var i = 0; i < doExternals.Count; i++)
         {
-            var a1 = doExternals[i];
+            var externalGeometry = doExternals[i];
 
-            for (var i1 = 0; i1 < doInternals.Count; i1++)
+            for (var j = 0; j < doInternals.Count; j++)
             {
-                if (hs.Contains(i1))
+                if (pairedInternalIndexes.Contains(j))
                 {
                     continue;
                 }
 
-                var a2 = doInternals[i1];
+                var internalGeometry = doInternals[j];
 
-                if (AreCoincident(a1, a2))
+                if (AreCoincident(externalGeometry, internalGeometry))
                 {
-                    Diff.UnChanged.Add(a1.Id);
-                    Diff.UnChanged.Add(a2.Id);
-                    hs.Add(i1);
+                    Diff.UnChanged.Add(externalGeometry.Id);
+                    Diff.UnChanged.Add(internalGeometry.Id);
+                    pairedInternalIndexes.Add(j);
                     break;
                 }
             }
@@ -179,7 +179,7 @@ public class Classifier
         }
 
         // Large or point clusters skip pairwise matching and count as removed plus added.
-        if (Math.Max(doExternals.Count, doInternals.Count) > 1000 || doExternals.Any(a => a is DocumentGeometryPoint) || doInternals.Any(a => a is DocumentGeometryPoint))
+        if (Math.Max(doExternals.Count, doInternals.Count) > Globals.maxGroupSizeDiff || doExternals.Any(a => a is DocumentGeometryPoint) || doInternals.Any(a => a is DocumentGeometryPoint))
         {
             Diff.Removed.AddRange(doExternals.Select(a => a.Id));
             Diff.Added.AddRange(doInternals.Select(a => a.Id));
@@ -296,10 +296,10 @@ public class Classifier
     {
         var doPlaneA = PointDescriptors.FitPlane(a.DescriptorPoints, out _);
         var doPlaneB = PointDescriptors.FitPlane(b.DescriptorPoints, out _);
-        var doRhinoTransform1 = Transform.Scale(doPlaneB.Origin, d);
-        var doRhinoTransform2 = Transform.PlaneToPlane(doPlaneA, doPlaneB);
+        var scale = Transform.Scale(doPlaneB.Origin, d);
+        var planeToPlane = Transform.PlaneToPlane(doPlaneA, doPlaneB);
 
-        return doRhinoTransform1 * doRhinoTransform2;
+        return scale * planeToPlane;
     }
 
 
@@ -316,10 +316,10 @@ public class Classifier
 
         for (var i = 0; i < a.DescriptorPoints.Length; i++)
         {
-            var doPoint = a.DescriptorPoints[i];
-            var inc = b.DescriptorPoints[i];
+            var pointA = a.DescriptorPoints[i];
+            var pointB = b.DescriptorPoints[i];
 
-            if (doPoint.DistanceTo(inc) > Globals.absoluteTolerance)
+            if (pointA.DistanceTo(pointB) > Globals.absoluteTolerance)
             {
                 return false;
             }

@@ -12,7 +12,7 @@ namespace Chonk.DocumentGeometries
     /// </summary>
     public abstract class DocumentGeometryBase : IDocumentGeometry
     {
-        private readonly Descriptor2 descriptor;
+        private readonly Descriptor descriptor;
 
         public Point3d[] DescriptorPoints { get; }
         public Guid Id { get; }
@@ -56,9 +56,9 @@ namespace Chonk.DocumentGeometries
 
         /// <summary>
         /// Cheap checks first: a different point count or runtime type is never a match. Data must
-        /// agree by ml when both sides have it, and must be null on both sides otherwise.
+        /// agree by SameData when both sides have it, and must be null on both sides otherwise.
         /// </summary>
-        private Match Compare(IDocumentGeometry other, Func<Descriptor2, Descriptor2, Match> matcher)
+        private Match Compare(IDocumentGeometry other, Func<Descriptor, Descriptor, Match> matcher)
         {
             if (DescriptorPoints.Length != other.DescriptorPoints.Length)
             {
@@ -74,12 +74,12 @@ namespace Chonk.DocumentGeometries
 
             if (Data != null && geometry.Data != null)
             {
-                if (!ml(Data, geometry.Data))
+                if (!SameData(Data, geometry.Data))
                 {
                     return new Match();
                 }
             }
-            else if ((object?) Data != (object?) geometry.Data)
+            else if (Data != geometry.Data)
             {
                 return new Match();
             }
@@ -96,7 +96,7 @@ namespace Chonk.DocumentGeometries
         /// <summary>
         /// True when both hold the same keys with the same values.
         /// </summary>
-        protected static bool ml(Dictionary<string, string> a, Dictionary<string, string> b)
+        protected static bool SameData(Dictionary<string, string> a, Dictionary<string, string> b)
         {
             if (a.Count != b.Count)
             {

@@ -199,7 +199,7 @@ namespace Chonk.Geometry
         public void RemoveRedundantVertices()
         {
             double parallelTolerance = 1e-6;
-            var list = new List<Point3d>(); //Collinearity removal
+            var keptPoints = new List<Point3d>(); //Collinearity removal
             for (int i = 0; i < Points.Count; i++)
             {
                 Point3d before = Points.Prev(i);
@@ -214,13 +214,13 @@ namespace Chonk.Geometry
                 // dropped.
                 if (v1.IsParallelTo(v2, parallelTolerance) == 0)
                 {
-                    list.Add(cur);
+                    keptPoints.Add(cur);
                 }
             }
 
             // The list is replaced, not edited in place, so every neighbour test reads the
             // original points.
-            Points = list;
+            Points = keptPoints;
         }
 
         public void Transform(Transform transform)

@@ -66,12 +66,12 @@ namespace Chonk.GroupingByDescriptor
         internal IEnumerable<int> MapToClusterIndexes(IEnumerable<int> indexes)
         {
 
-            var info = ClustersByDescriptor
+            var clusterGeometryIndexes = ClustersByDescriptor
                 .Select(a => a.GeometryIndexes())
                 .ToArray();
             foreach (var indexInList in indexes)
             {
-                if (info.FindIndex(a => a.Contains(indexInList)) is var indexOfItemBelongingIn &&
+                if (clusterGeometryIndexes.FindIndex(a => a.Contains(indexInList)) is var indexOfItemBelongingIn &&
                     indexOfItemBelongingIn != -1)
                     yield return indexOfItemBelongingIn;
             }
@@ -82,10 +82,10 @@ namespace Chonk.GroupingByDescriptor
         {
             // The sort is stable, so clusters holding the same number of chosen geometries keep
             // their creation order.
-            var orderByAscending = ClustersByDescriptor.OrderBy(ClusterMatchedWithInput);
+            var orderedClusters = ClustersByDescriptor.OrderBy(ClusterMatchedWithInput);
             // Chosen indexes are regrouped so members of one cluster sit together, smallest groups
             // first.
-            Input.InputGeometryIndexes = orderByAscending.SelectMany(a => a.GeometryIndexes().Intersect(Input.InputGeometryIndexes)).ToArray();
+            Input.InputGeometryIndexes = orderedClusters.SelectMany(a => a.GeometryIndexes().Intersect(Input.InputGeometryIndexes)).ToArray();
         }
 
         private int ClusterMatchedWithInput(ClusterByDescriptor clusterByDescriptor)
@@ -165,8 +165,7 @@ namespace Chonk.GroupingByDescriptor
         /// </summary>
         internal IEnumerable<int> GetGroupedGeometryIndexes()
         {
-            var set = ClustersByDescriptor.Where(a => a.MatchByDescriptors.Count > 1).SelectMany(a => a.GeometryIndexes());
-            return set;
+            return ClustersByDescriptor.Where(a => a.MatchByDescriptors.Count > 1).SelectMany(a => a.GeometryIndexes());
         }
     }
 }

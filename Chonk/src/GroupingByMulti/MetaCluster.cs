@@ -16,7 +16,7 @@ public class MetaCluster
 {
     private readonly ClusterByDescriptorCreator clusterByDescriptor;
     private readonly Point3d[][] transformedDescriptorPoints;
-    private readonly int[] geometriesWithMoreThanOneDescriptorPoint;
+    private readonly int[] inputClusterIndexes;
 
     public MetaCluster(ClusterByDescriptorCreator clusterByDescriptor)
     {
@@ -24,7 +24,7 @@ public class MetaCluster
 
         transformedDescriptorPoints = clusterByDescriptor.Input.GetGeometryPoints();
 
-        geometriesWithMoreThanOneDescriptorPoint = clusterByDescriptor.MapToClusterIndexes(clusterByDescriptor.Input.InputGeometryIndexes).ToArray();
+        inputClusterIndexes = clusterByDescriptor.MapToClusterIndexes(clusterByDescriptor.Input.InputGeometryIndexes).ToArray();
     }
 
     public List<Cluster> Create()
@@ -59,10 +59,10 @@ public class MetaCluster
     private bool TryGetValidMatchByDescriptor(List<Cluster> clusters, out ClusterState bestMatch, HashSet<int> excludedIndexes)
     {
         bestMatch = new ClusterState();
-        if (geometriesWithMoreThanOneDescriptorPoint.None()) return false;
+        if (inputClusterIndexes.None()) return false;
 
         //the IndexOf(geometryPlace) are the cluster indexes, we need to covert it to geoemtry indexes
-        for (int i = 0; i < geometriesWithMoreThanOneDescriptorPoint.Length; i++)
+        for (int i = 0; i < inputClusterIndexes.Length; i++)
         {
             var indexOfMatchs = GetIndexOfPossibleMatchs(i, clusters, bestMatch, excludedIndexes);
             MatchByDescriptor[] matchs = indexOfMatchs.ToArray();
@@ -76,9 +76,9 @@ public class MetaCluster
 
     private IEnumerable<MatchByDescriptor> GetIndexOfPossibleMatchs(int index, List<Cluster> clusters, ClusterState bestMatch, HashSet<int> excludedIndexes)
     {
-        int geomIndex = geometriesWithMoreThanOneDescriptorPoint[index];
+        int clusterIndex = inputClusterIndexes[index];
         HashSet<int> markedAsUsed = GetAlreadyUsedIndex(index, clusters, bestMatch, excludedIndexes);
-        return clusterByDescriptor.ClustersByDescriptor[geomIndex].MatchByDescriptors
+        return clusterByDescriptor.ClustersByDescriptor[clusterIndex].MatchByDescriptors
             .Where(v => !markedAsUsed.Contains(v.GeometryIndex));
     }
 

@@ -24,7 +24,7 @@ public class MetaClusterNested
     /// </summary>
     public int[] Create()
     {
-        int[] assingmnets = new int[documentGeometries.Length];
+        int[] assignments = new int[documentGeometries.Length];
         int index = 0;
         List<List<int>> independentClusters = GetIndependentGroups();
         for (int i = 0; i < independentClusters.Count; i++)
@@ -34,7 +34,7 @@ public class MetaClusterNested
             // 0 Outer loop don't match others and is unique
             if (cluster.Count == 1)
             {
-                assingmnets[cluster[0]] = index;
+                assignments[cluster[0]] = index;
                 index++;
             }
             else // All other loops
@@ -51,7 +51,7 @@ public class MetaClusterNested
                     {
                         // Subgroup indexes point into the cluster list, so they are mapped back to
                         // positions in the original array.
-                        assingmnets[cluster[n]] = index;
+                        assignments[cluster[n]] = index;
                     }
 
                     index++;
@@ -59,7 +59,7 @@ public class MetaClusterNested
             }
         }
 
-        return assingmnets;
+        return assignments;
 
     }
 
@@ -85,9 +85,9 @@ public class MetaClusterNested
                     if (!independentGroups.Any(v => v.Contains(j)))
                     {
 
-                        MetaCluster mc = new MetaCluster(new Chonk.GroupingByDescriptor.ClusterByDescriptorCreator(Common.ConcatenateArrays(documentGeometries[i], documentGeometries[j]), documentGeometries[i].Select(v => v.Id)));
-                        var andas = mc.Create();
-                        if (andas.Count == 1)
+                        MetaCluster metaCluster = new MetaCluster(new Chonk.GroupingByDescriptor.ClusterByDescriptorCreator(Common.ConcatenateArrays(documentGeometries[i], documentGeometries[j]), documentGeometries[i].Select(v => v.Id)));
+                        var instances = metaCluster.Create();
+                        if (instances.Count == 1)
                         {
                             indexes.Add(j);
                         }

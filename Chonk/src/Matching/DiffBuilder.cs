@@ -89,16 +89,16 @@ namespace Chonk.Matching
 
             // Staged indexes absent from every kept edge become Removed and reference indexes
             // absent become Added.
-            var usedToIndices = matches.SelectMany(x => x.Edges.Select(e => e.From));
-            var usedFromIndices = matches.SelectMany(x => x.Edges.Select(e => e.To));
-            var removedGeometries = groupedStagedGeometries.SelectByIndexes(Enumerable.Range(0, groupedStagedGeometries.Count).Except(usedToIndices));
+            var usedFromIndices = matches.SelectMany(x => x.Edges.Select(e => e.From));
+            var usedToIndices = matches.SelectMany(x => x.Edges.Select(e => e.To));
+            var removedGeometries = groupedStagedGeometries.SelectByIndexes(Enumerable.Range(0, groupedStagedGeometries.Count).Except(usedFromIndices));
 
             foreach (var removedGeometry in removedGeometries)
             {
                 Result.Removed.Add(removedGeometry.Id);
             }
 
-            var addedGeometries = groupedReferenceGeometries.SelectByIndexes(Enumerable.Range(0, groupedReferenceGeometries.Count).Except(usedFromIndices));
+            var addedGeometries = groupedReferenceGeometries.SelectByIndexes(Enumerable.Range(0, groupedReferenceGeometries.Count).Except(usedToIndices));
 
             foreach (var addedGeometry in addedGeometries)
             {

@@ -18,12 +18,12 @@ namespace Chonk.Matching
         private static double[] ComputeDistances(Point3d[] pts, Point3d centroid)
         {
             // An empty array gives an empty result, and the centroid is still computed first.
-            double[] heights = new double[pts.Length];
+            double[] distances = new double[pts.Length];
             for (int i = 0; i < pts.Length; i++)
             {
-                heights[i] = pts[i].DistanceTo(centroid);
+                distances[i] = pts[i].DistanceTo(centroid);
             }
-            return heights;
+            return distances;
         }
     }
 }

@@ -8,9 +8,9 @@ namespace Chonk.Matching
         /// <summary>
         /// The list is held as passed, not copied.
         /// </summary>
-        internal List<Cluster2> Groups { get; set; }
+        internal List<SeedAssignment> Groups { get; set; }
 
-        internal GroupCollection(List<Cluster2> groups)
+        internal GroupCollection(List<SeedAssignment> groups)
         {
             this.Groups = groups;
         }
@@ -31,7 +31,7 @@ namespace Chonk.Matching
         }
     }
 
-    internal class ClusterState2
+    internal class Seed
     {
         internal int[] Indexes { get; set; }
         internal bool[] Flags { get; set; }
@@ -40,7 +40,7 @@ namespace Chonk.Matching
         /// <summary>
         /// Flags is not set here and stays null until assigned.
         /// </summary>
-        internal ClusterState2(int[] indexes, HashSet<int> visited)
+        internal Seed(int[] indexes, HashSet<int> visited)
         {
             this.Indexes = indexes;
             this.Visited = visited;
@@ -48,16 +48,16 @@ namespace Chonk.Matching
     }
 
     /// <summary>
-    /// A cluster id with the member positions it groups; the array is stored as given.
+    /// A seed index with the positions of the seed's edges it groups; the array is stored as given.
     /// </summary>
-    internal class Cluster2
+    internal class SeedAssignment
     {
-        internal int ClusterId { get; set; }
+        internal int SeedIndex { get; set; }
         internal int[] MemberIndexes { get; set; }
 
-        internal Cluster2(int clusterId, int[] memberIndexes)
+        internal SeedAssignment(int seedIndex, int[] memberIndexes)
         {
-            ClusterId = clusterId;
+            SeedIndex = seedIndex;
             MemberIndexes = memberIndexes;
         }
     }

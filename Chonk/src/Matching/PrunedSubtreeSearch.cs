@@ -11,7 +11,7 @@ namespace Chonk.Matching
     internal class PrunedSubtreeSearch
     {
         //The graph we are searching for subgraph isomorphisms
-        private readonly UndirectedGraph<Fragment, Edge> optonGraph;
+        private readonly UndirectedGraph<Fragment, Edge> fragmentGraph;
 
         //The lookup table to keep track of which pattern nodes are mapped to each node
         private readonly Dictionary<int, HashSet<int>> mapped;
@@ -28,10 +28,10 @@ namespace Chonk.Matching
         //Maximum number of matches allowed
         private int maxMatches = int.MaxValue;
 
-        internal PrunedSubtreeSearch(UndirectedGraph<Fragment, Edge> optonGraph, int hscore)
+        internal PrunedSubtreeSearch(UndirectedGraph<Fragment, Edge> fragmentGraph, int hscore)
         {
-            this.optonGraph = optonGraph;
-            mapped = optonGraph.CreateLookup();
+            this.fragmentGraph = fragmentGraph;
+            mapped = fragmentGraph.CreateLookup();
 
             this.hscore = hscore;
         }
@@ -39,20 +39,20 @@ namespace Chonk.Matching
         internal void Run()
         {
             //Create a selection out of all the target node indices
-            List<int> targetIndices = Enumerable.Range(0, optonGraph.Nodes.Count).ToList();
+            List<int> targetIndices = Enumerable.Range(0, fragmentGraph.Nodes.Count).ToList();
 
             //Find a partial solution for every node in the target graph
             for (int r = 0; r < targetIndices.Count; r++)
             {
                 int at = targetIndices[r];
 
-                TreeNode<SearchState> root = Match(at);
+                Match(at);
             }
         }
 
         private TreeNode<SearchState> Match(int at)
         {
-            SearchState s = new(at, optonGraph.Nodes[at].Edges.Count, optonGraph.Nodes[at].Weight);
+            SearchState s = new(at, fragmentGraph.Nodes[at].Edges.Count, fragmentGraph.Nodes[at].Weight);
             s.Excluded.UnionWith(mapped[at]);
 
             TreeNode<SearchState> root = new(s);
@@ -92,15 +92,15 @@ namespace Chonk.Matching
             }
 
             //Find all remaining unmapped indices
-            IEnumerable<int> remaining = Enumerable.Range(root.Value.Node + 1, this.optonGraph.Nodes.Count - (root.Value.Node + 1)).Except(root.Value.Excluded);
+            IEnumerable<int> remaining = Enumerable.Range(root.Value.Node + 1, this.fragmentGraph.Nodes.Count - (root.Value.Node + 1)).Except(root.Value.Excluded);
 
             //Only select as many remaining nodes as possible based on the worst match
             int nonselected = this.maxMatches - this.selected.Count;
 
-            nonselected = Math.Min(nonselected, this.optonGraph.Nodes.Count - (root.Value.Node + 1));
+            nonselected = Math.Min(nonselected, this.fragmentGraph.Nodes.Count - (root.Value.Node + 1));
 
             IEnumerable<int> notSelected = remaining.Take(Math.Min(nonselected, remaining.Count()));
-            IEnumerable<Fragment> tnodes = this.optonGraph.Nodes.SelectByIndexes(notSelected);
+            IEnumerable<Fragment> tnodes = this.fragmentGraph.Nodes.SelectByIndexes(notSelected);
 
             // Bound: the summed edge counts of the allowed candidates, capped at the remaining
             // count, have to reach Best.Rank, or this branch is dropped.
@@ -117,7 +117,7 @@ namespace Chonk.Matching
             // most edges.
             foreach (int next in remaining)
             {
-                SearchState match = new(next, this.optonGraph.Nodes[next].Edges.Count + root.Value.EdgeCount, this.optonGraph.Nodes[next].Weight + root.Value.Weight);
+                SearchState match = new(next, this.fragmentGraph.Nodes[next].Edges.Count + root.Value.EdgeCount, this.fragmentGraph.Nodes[next].Weight + root.Value.Weight);
                 match.Excluded.UnionWith(root.Value.Excluded);
                 match.Excluded.UnionWith(mapped[next]);
 
@@ -139,10 +139,10 @@ namespace Chonk.Matching
         {
             //Greedily assume the remaining nodes can be found
             int nonselected = this.maxMatches - this.selected.Count;
-            nonselected = Math.Min(nonselected, this.optonGraph.Nodes.Count - (root.Value.Node + 1));
+            nonselected = Math.Min(nonselected, this.fragmentGraph.Nodes.Count - (root.Value.Node + 1));
             // Exclusions are ignored here, so this is an upper bound that is cheap to compute.
             IEnumerable<int> notSelected = Enumerable.Range(root.Value.Node + 1, nonselected);
-            IEnumerable<Fragment> tnodes = this.optonGraph.Nodes.SelectByIndexes(notSelected);
+            IEnumerable<Fragment> tnodes = this.fragmentGraph.Nodes.SelectByIndexes(notSelected);
             int N = tnodes.Sum(q => q.Edges.Count);
 
             return (root.Value.EdgeCount + N) >= this.Best.Rank;
@@ -154,7 +154,7 @@ namespace Chonk.Matching
         /// </summary>
         private void CheckSelection(TreeNode<SearchState> root)
         {
-            MatchResult match = new(this.selected.Select(q => q).ToList(), root.Value.EdgeCount, root.Value.Weight);
+            MatchResult match = new(this.selected.ToList(), root.Value.EdgeCount, root.Value.Weight);
 
             if (Best == null)
             {

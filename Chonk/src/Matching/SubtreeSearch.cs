@@ -11,7 +11,7 @@ namespace Chonk.Matching
     internal class SubtreeSearch
     {
         //The graph we are searching for subgraph isomorphisms
-        private readonly UndirectedGraph<Fragment, Edge> optonGraph;
+        private readonly UndirectedGraph<Fragment, Edge> fragmentGraph;
 
         //The lookup table to keep track of which pattern nodes are mapped to each node
         private readonly Dictionary<int, HashSet<int>> mapped;
@@ -34,12 +34,12 @@ namespace Chonk.Matching
         //Maximum number of matches allowed
         private int maxMatches = int.MaxValue;
 
-        internal SubtreeSearch(UndirectedGraph<Fragment, Edge> optonGraph, int hscore)
+        internal SubtreeSearch(UndirectedGraph<Fragment, Edge> fragmentGraph, int hscore)
         {
-            this.optonGraph = optonGraph;
+            this.fragmentGraph = fragmentGraph;
             // mapped[i] holds the fragment nodes that cannot be chosen together with node i, and
             // it is added to Excluded whenever i is chosen.
-            mapped = optonGraph.CreateLookup();
+            mapped = fragmentGraph.CreateLookup();
 
             this.hscore = hscore;
         }
@@ -51,20 +51,20 @@ namespace Chonk.Matching
         internal void Search()
         {
             //Create a selection out of all the target node indices
-            List<int> targetIndices = Enumerable.Range(0, optonGraph.Nodes.Count).ToList();
+            List<int> targetIndices = Enumerable.Range(0, fragmentGraph.Nodes.Count).ToList();
 
             //Find a partial solution for every node in the target graph
             for(int r = 0; r < targetIndices.Count; r++)
             {
                 int at = targetIndices[r];
 
-                TreeNode<SearchState> root = Match(at);
+                Match(at);
             }
         }
 
         private TreeNode<SearchState> Match(int at)
         {
-            SearchState s = new(at, optonGraph.Nodes[at].Edges.Count, optonGraph.Nodes[at].Weight);
+            SearchState s = new(at, fragmentGraph.Nodes[at].Edges.Count, fragmentGraph.Nodes[at].Weight);
             s.Excluded.UnionWith(mapped[at]);
 
             TreeNode<SearchState> root = new(s);
@@ -104,7 +104,7 @@ namespace Chonk.Matching
             }
 
             //Find all remaining unmapped indices
-            IEnumerable<int> remaining = Enumerable.Range(root.Value.Node + 1, this.optonGraph.Nodes.Count - (root.Value.Node + 1)).Except(root.Value.Excluded);
+            IEnumerable<int> remaining = Enumerable.Range(root.Value.Node + 1, this.fragmentGraph.Nodes.Count - (root.Value.Node + 1)).Except(root.Value.Excluded);
 
             if (remaining.None())
             {
@@ -117,8 +117,8 @@ namespace Chonk.Matching
             {
                 // After the first stop, firstSelected holds the first path, so the node at this
                 // depth must have the same edge count as the node that path chose at this depth.
-                int degree = this.optonGraph.Nodes[this.firstSelected[this.selected.Count]].Edges.Count;
-                remaining = remaining.Where(j => this.optonGraph.Nodes[j].Edges.Count == degree);
+                int degree = this.fragmentGraph.Nodes[this.firstSelected[this.selected.Count]].Edges.Count;
+                remaining = remaining.Where(j => this.fragmentGraph.Nodes[j].Edges.Count == degree);
 
                 if (remaining.None())
                 {
@@ -130,18 +130,18 @@ namespace Chonk.Matching
             //Only select as many remaining nodes as possible based on the worst match
             int nonselected = this.maxMatches - this.selected.Count;
 
-            nonselected = Math.Min(nonselected, this.optonGraph.Nodes.Count - (root.Value.Node + 1));
+            nonselected = Math.Min(nonselected, this.fragmentGraph.Nodes.Count - (root.Value.Node + 1));
 
             // Only the first maxMatches - selected.Count candidates are looked at, since a deeper
             // path could not be accepted anyway.
             IEnumerable<int> notSelected = remaining.Take(Math.Min(nonselected, remaining.Count()));
-            IEnumerable<Fragment> tnodes = this.optonGraph.Nodes.SelectByIndexes(notSelected);
+            IEnumerable<Fragment> tnodes = this.fragmentGraph.Nodes.SelectByIndexes(notSelected);
 
             // Of those candidates, only the ones with the highest edge count get followed.
             int N = tnodes.Max(q => q.Edges.Count);
 
             //Only keep the nodes with the most edges
-            remaining = notSelected.Where(j => this.optonGraph.Nodes[j].Edges.Count == N);
+            remaining = notSelected.Where(j => this.fragmentGraph.Nodes[j].Edges.Count == N);
 
             if (remaining.None())
             {
@@ -151,7 +151,7 @@ namespace Chonk.Matching
 
             foreach (int next in remaining)
             {
-                SearchState match = new(next, this.optonGraph.Nodes[next].Edges.Count + root.Value.EdgeCount, this.optonGraph.Nodes[next].Weight + root.Value.Weight);
+                SearchState match = new(next, this.fragmentGraph.Nodes[next].Edges.Count + root.Value.EdgeCount, this.fragmentGraph.Nodes[next].Weight + root.Value.Weight);
                 match.Excluded.UnionWith(root.Value.Excluded);
                 match.Excluded.UnionWith(mapped[next]);
 
@@ -175,7 +175,7 @@ namespace Chonk.Matching
             // length of that path, and the pruning that depends on Best is switched on.
             if (first)
             {
-                this.firstSelected = this.selected.Select(q => q).ToList();
+                this.firstSelected = this.selected.ToList();
                 // Best cannot be null here, because CheckSelection always runs before Cull.
                 this.hscore = Best.Rank;
                 this.maxMatches = this.selected.Count;
@@ -192,9 +192,9 @@ namespace Chonk.Matching
             int nonselected = this.maxMatches - this.selected.Count;
             // For example, with maxMatches 4, two nodes selected and Node 7 of 10, this looks at
             // nodes 8 and 9.
-            nonselected = Math.Min(nonselected, this.optonGraph.Nodes.Count - (root.Value.Node + 1));
+            nonselected = Math.Min(nonselected, this.fragmentGraph.Nodes.Count - (root.Value.Node + 1));
             IEnumerable<int> notSelected = Enumerable.Range(root.Value.Node + 1, nonselected);
-            IEnumerable<Fragment> tnodes = this.optonGraph.Nodes.SelectByIndexes(notSelected);
+            IEnumerable<Fragment> tnodes = this.fragmentGraph.Nodes.SelectByIndexes(notSelected);
             int N = tnodes.Sum(q => q.Edges.Count);
 
             // Bound: the current edges plus the edge counts of the next nodes by index, ignoring
@@ -204,7 +204,7 @@ namespace Chonk.Matching
 
         private void CheckSelection(TreeNode<SearchState> root)
         {
-            MatchResult match = new(this.selected.Select(q => q).ToList(), root.Value.EdgeCount, root.Value.Weight);
+            MatchResult match = new(this.selected.ToList(), root.Value.EdgeCount, root.Value.Weight);
 
             if (Best == null)
             {

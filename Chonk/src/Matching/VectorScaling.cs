@@ -5,7 +5,7 @@ namespace Chonk.Matching
         /// <summary>
         /// Every value multiplied by scale, in a new array.
         /// </summary>
-        internal static double[] mg(double[] values, double scale)
+        internal static double[] Scale(double[] values, double scale)
         {
             var scaled = new double[values.Length];
 

@@ -32,9 +32,7 @@ namespace Chonk.Search
                 graph, 
                 progress: null);
 
-			IEnumerable<IEnumerable<Guid>> proposals = searcher.FindProposals(default);
-
-			return proposals;
+			return searcher.FindProposals(default);
 		}
 		/// <summary>
 		/// Results go to Proposals rather than a return value. On cancellation Proposals keeps its
@@ -43,11 +41,11 @@ namespace Chonk.Search
 		public async Task Run(IDocumentGeometry[] geometries, double searchDistance, CancellationToken cancellationToken, IProgress<int> progress)
 		{
 			// Progress value reported once the descriptor clusters are built.
-			const int denominator = 1;
+			const int clustersBuiltProgress = 1;
 
 			ClusterByDescriptorCreator clusterByDescriptorCreator = new ClusterByDescriptorCreator(geometries);
 			// progress must not be null here, unlike the static overload.
-			progress.Report(denominator);
+			progress.Report(clustersBuiltProgress);
 
 			// Cancellation is checked only between stages; the Searcher also receives the token.
 			if (cancellationToken.IsCancellationRequested) return;

@@ -16,30 +16,30 @@ public class Searcher
 
     public IEnumerable<IEnumerable<Guid>> FindProposals(CancellationToken cancellationToken = default)
     {
-        var initialState = this.FindProposalStates(cancellationToken);
-        if (initialState.None())
+        var proposalStates = this.FindProposalStates(cancellationToken);
+        if (proposalStates.None())
         {
             return new List<IEnumerable<Guid>>();
         }
 
         // States covering the most distinct nodes come first, with ties broken by the size of the
         // first group. This ranking decides which states win the greedy pick below.
-        var initialStates = initialState
+        var initialStates = proposalStates
             .OrderByDescending(this.NumUniqueGuids)
             .ThenByDescending(p => p.Groups[0].MemberIndexes.Length)
             .ToList();
         // The top state is always kept. A later state is kept only if its visited nodes do not
         // overlap any node already taken, so the proposals returned never share nodes.
         var taken = Utils.Common.ListFromSingleElement(0);
-        var takenEdgesForFirstState = this.AllAssignedEdgesForState(initialStates[0]);
+        var takenNodes = this.AllAssignedNodesForState(initialStates[0]);
         for (var subsequentStateIndex = 1; subsequentStateIndex < initialStates.Count; subsequentStateIndex++)
         {
             var state = initialStates[subsequentStateIndex];
-            var edgesForState = this.AllAssignedEdgesForState(state);
-            if (!takenEdgesForFirstState.Intersect(edgesForState).Any())
+            var nodesForState = this.AllAssignedNodesForState(state);
+            if (!takenNodes.Intersect(nodesForState).Any())
             {
                 taken.Add(subsequentStateIndex);
-                takenEdgesForFirstState.UnionWith(edgesForState);
+                takenNodes.UnionWith(nodesForState);
             }
         }
 
@@ -48,15 +48,15 @@ public class Searcher
 
     private IEnumerable<Guid> ProposalFromState(GroupCollection state)
     {
-        List<int> edgeIndicesAssigned = this.EdgeIndicesAssignedToState(state);
-        return this.objectGraph.GetGraph().Nodes.SelectByIndexes(edgeIndicesAssigned).Select(node => node.Geometry.Id);
+        List<int> nodeIndicesAssigned = this.NodeIndicesAssignedToState(state);
+        return this.objectGraph.GetGraph().Nodes.SelectByIndexes(nodeIndicesAssigned).Select(node => node.Geometry.Id);
     }
 
-    private HashSet<int> AllAssignedEdgesForState(GroupCollection state)
+    private HashSet<int> AllAssignedNodesForState(GroupCollection state)
     {
         // Visited holds the node indices touched by each seed's edges, so the union is every node
         // the state could claim.
-        IEnumerable<int> seedIndices = state.Groups.Select(assignment => assignment.ClusterId);
+        IEnumerable<int> seedIndices = state.Groups.Select(assignment => assignment.SeedIndex);
         return this.seeds.SelectByIndexes(seedIndices).Select(seed => seed.Visited).UnionMultiple();
     }
 
@@ -64,21 +64,21 @@ public class Searcher
     /// Returns node indices. The first group contributes both nodes of its seed's first edge, and
     /// each further group adds only nodes not already listed.
     /// </summary>
-    private List<int> EdgeIndicesAssignedToState(GroupCollection state)
+    private List<int> NodeIndicesAssignedToState(GroupCollection state)
     {
         var firstAssignment = state.Groups.First();
-        var seed1 = this.seeds[firstAssignment.ClusterId];
-        List<int> edgeIndicesAssigned = this.objectGraph.GetGraph().Edges[seed1.Indexes[0]].NodeIndices().ToList();
+        var firstSeed = this.seeds[firstAssignment.SeedIndex];
+        List<int> nodeIndicesAssigned = this.objectGraph.GetGraph().Edges[firstSeed.Indexes[0]].NodeIndices().ToList();
         for (var i = 1; i < state.Groups.Count; i++)
         {
             var assignment = state.Groups[i];
-            var seed = this.seeds[assignment.ClusterId];
+            var seed = this.seeds[assignment.SeedIndex];
             var seedEdge = this.objectGraph.GetGraph().Edges[seed.Indexes[assignment.MemberIndexes[0]]];
-            var newNodeIndices = seedEdge.NodeIndices().Except(edgeIndicesAssigned);
-            edgeIndicesAssigned.AddRange(newNodeIndices);
+            var newNodeIndices = seedEdge.NodeIndices().Except(nodeIndicesAssigned);
+            nodeIndicesAssigned.AddRange(newNodeIndices);
         }
 
-        return edgeIndicesAssigned;
+        return nodeIndicesAssigned;
     }
 
     private void ReportProgress(int current, int max)
@@ -117,7 +117,7 @@ public class Searcher
     {
         var seed = this.seeds[seedIndex];
 
-        var initialState = new GroupCollection(Utils.Common.ListFromSingleElement(new Cluster2(seedIndex, Utils.Common.RangeArrayFromCount(seed.Indexes.Length))));
+        var initialState = new GroupCollection(Utils.Common.ListFromSingleElement(new SeedAssignment(seedIndex, Utils.Common.RangeArrayFromCount(seed.Indexes.Length))));
 
         int currentAssignmentIndex = 0;
         // Each pass tests the group at currentAssignmentIndex against the later seeds. The loop
@@ -125,7 +125,7 @@ public class Searcher
         while (true)
         {
             var evaluate = initialState.Groups[currentAssignmentIndex];
-            var evaluateSeed = this.seeds[evaluate.ClusterId];
+            var evaluateSeed = this.seeds[evaluate.SeedIndex];
             var evaluateSeedEdges = this.objectGraph.GetGraph().Edges.SelectByIndexes(
                 evaluateSeed.Indexes
             );
@@ -140,7 +140,7 @@ public class Searcher
             // seed.
             for (var other = seedIndex + 1; other < this.seeds.Length; other++)
             {
-                var hasAssignment = initialState.Groups.Any(assignment => assignment.ClusterId == other);
+                var hasAssignment = initialState.Groups.Any(assignment => assignment.SeedIndex == other);
                 if (hasAssignment)
                 {
                     continue;
@@ -166,7 +166,7 @@ public class Searcher
                     continue;
                 }
 
-                var assignedNodeIndices = this.seeds.SelectByIndexes(initialState.Groups.Select(e => e.ClusterId)).Select(seed => seed.Visited).UnionMultiple();
+                var assignedNodeIndices = this.seeds.SelectByIndexes(initialState.Groups.Select(e => e.SeedIndex)).Select(seed => seed.Visited).UnionMultiple();
                 // The candidate's nodes must all be new, and their count must equal its edge
                 // count, or it is rejected.
                 var foundMatch = otherSeed.Visited.Except(assignedNodeIndices).Count() == otherSeed.Indexes.Length;
@@ -190,7 +190,7 @@ public class Searcher
                     continue;
                 }
 
-                initialState.Groups.Add(new Cluster2(other, otherEdgeIndices));
+                initialState.Groups.Add(new SeedAssignment(other, otherEdgeIndices));
                 shouldRepeat = true;
             }
 
@@ -212,7 +212,7 @@ public class Searcher
     /// Free flags agree when they are identical, or when every one is inverted. The first flag
     /// decides which of the two tests applies.
     /// </summary>
-    static bool SeedCompatible(ClusterState2 seed, Cluster2 seedAssignment, bool[] freeEdges)
+    static bool SeedCompatible(Seed seed, SeedAssignment seedAssignment, bool[] freeEdges)
     {
         var evaluateFreeEdges = seed.Flags.SelectByIndexes(seedAssignment.MemberIndexes).ToArray();
 
@@ -277,7 +277,7 @@ public class Searcher
         return seedEdgeIndices.Select(index => seed.Indexes[index]).Select(this.GetEnrichedEdge).ToArray();
     }
 
-    private int[] TransformIndicesReferentialEquality(ClusterState2 a, ClusterState2 b, Cluster2 assignment)
+    private int[] TransformIndicesReferentialEquality(Seed a, Seed b, SeedAssignment assignment)
     {
         int[] transformed = new int[a.Indexes.Length];
         for (int k = 0; k < b.Indexes.Length; ++k)
@@ -300,18 +300,18 @@ public class Searcher
     /// Each seed is one group of graph edges sharing an edge id, ordered largest group first.
     /// CreateInitialStateFromSeed depends on this order to stop early when seed sizes differ.
     /// </summary>
-    ClusterState2[] Seeds()
+    Seed[] Seeds()
     {
-        var seeds1 = this.objectGraph.GetGraph().Edges.Select((edge, index) => new { Edge = edge, Index = index })
+        var edgeIndexGroups = this.objectGraph.GetGraph().Edges.Select((edge, index) => new { Edge = edge, Index = index })
             .GroupBy(t => t.Edge.Data.GetEdgeId())
             .Select(g => g.Select(t => t.Index).ToArray())
             .OrderByDescending(arrayOfIndices => arrayOfIndices.Length)
             .ToArray();
 
-        var seeds = seeds1.Select(this.MakeSeed).ToArray();
+        var seeds = edgeIndexGroups.Select(this.MakeSeed).ToArray();
         foreach (var seed in seeds)
         {
-            this.EvaluteReferentialEquality(seed);
+            this.EvaluateReferentialEquality(seed);
         }
 
         return seeds;
@@ -320,27 +320,27 @@ public class Searcher
     /// <summary>
     /// Mutates the seed to define which edges are 'free', namely not referentially equal to the first Edge in the group
     /// </summary>
-    void EvaluteReferentialEquality(ClusterState2 seed)
+    void EvaluateReferentialEquality(Seed seed)
     {
         var firstEdge = this.objectGraph.GetGraph().Edges[seed.Indexes[0]];
-        var pt1 = PointDescriptors.GetDescriptorPointSets(firstEdge.NodeIndices().Select(e => this.objectGraph.GetGraph().Nodes[e].Geometry).ToArray());
+        var firstEdgePointSets = PointDescriptors.GetDescriptorPointSets(firstEdge.NodeIndices().Select(e => this.objectGraph.GetGraph().Nodes[e].Geometry).ToArray());
 
         var free = new bool[seed.Indexes.Length];
         free[0] = false;
         for (int i = 1; i < seed.Indexes.Length; ++i)
         {
             var evaluateEdge = this.objectGraph.GetGraph().Edges[seed.Indexes[i]];
-            var pt2 = PointDescriptors.GetDescriptorPointSets(evaluateEdge.NodeIndices().Select(e => this.objectGraph.GetGraph().Nodes[e].Geometry).ToArray());
+            var edgePointSets = PointDescriptors.GetDescriptorPointSets(evaluateEdge.NodeIndices().Select(e => this.objectGraph.GetGraph().Nodes[e].Geometry).ToArray());
 
             // This assumes every edge in the seed yields descriptor point sets of the same shape
             // as the first edge. One point outside absoluteTolerance is enough to mark the edge
             // free.
-            for (int j = 0; j < pt1.Length; j++)
+            for (int j = 0; j < firstEdgePointSets.Length; j++)
             {
-                for (int k = 0; k < pt1[j].Length; k++)
+                for (int k = 0; k < firstEdgePointSets[j].Length; k++)
                 {
-                    var first = pt1[j][k];
-                    var second = pt2[j][k];
+                    var first = firstEdgePointSets[j][k];
+                    var second = edgePointSets[j][k];
                     if (!first.EpsilonEquals(second, Globals.absoluteTolerance))
                     {
                         free[i] = true;
@@ -360,7 +360,7 @@ public class Searcher
 
     private int NumUniqueGuids(GroupCollection state)
     {
-        var seedIndices = state.Groups.Select(assignment => assignment.ClusterId);
+        var seedIndices = state.Groups.Select(assignment => assignment.SeedIndex);
         var edgeIndices = this.seeds.SelectByIndexes(seedIndices).SelectMany(seed => seed.Indexes);
         var distinct = this.objectGraph.GetGraph().NodesInEdgesByIndexes(edgeIndices).ToHashSet();
         return distinct.Count;
@@ -371,17 +371,17 @@ public class Searcher
         return this.objectGraph.GetGraph().Edges[edgeIndex];
     }
 
-    EnrichedEdge<SearchEdge>[] GetSeedEdges(Cluster2 seedAssignment)
+    EnrichedEdge<SearchEdge>[] GetSeedEdges(SeedAssignment seedAssignment)
     {
-        return this.GetSeedEdges(seedAssignment.ClusterId, seedAssignment.MemberIndexes);
+        return this.GetSeedEdges(seedAssignment.SeedIndex, seedAssignment.MemberIndexes);
     }
 
-    ClusterState2 MakeSeed(int[] edgeIndices)
+    Seed MakeSeed(int[] edgeIndices)
     {
-        return new ClusterState2(edgeIndices, this.UnionOfSeedEdgesByIndexes(edgeIndices));
+        return new Seed(edgeIndices, this.UnionOfSeedEdgesByIndexes(edgeIndices));
     }
 
     private readonly ObjectGraph objectGraph;
-    private readonly ClusterState2[] seeds;
+    private readonly Seed[] seeds;
     private readonly IProgress<int>? progressReporter;
 }

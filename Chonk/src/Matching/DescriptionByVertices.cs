@@ -19,7 +19,7 @@ namespace Chonk.Matching
         /// </summary>
         private const int ValuesPerPoint = 3; // A descriptor contains 3 numbers per point, which are the flattened coordinates.
 
-        internal static Descriptor2 CreateDescriptor(Point3d[] points)
+        internal static Descriptor CreateDescriptor(Point3d[] points)
         {
             switch (points.Length)
             {
@@ -33,7 +33,7 @@ namespace Chonk.Matching
 
             return CreateIndependentDescriptor(points);
         }
-        internal static Descriptor2 CreateAlignedDescriptor(Point3d[] points)
+        internal static Descriptor CreateAlignedDescriptor(Point3d[] points)
         {
             // Unlike CreateDescriptor, a non-planar set still gets planar coordinates here, taken
             // in the plane of the first three independent points.
@@ -51,7 +51,7 @@ namespace Chonk.Matching
             return CreateDescriptor(points.SelectByIndexes(indices).ToArray());
         }
 
-        private static Descriptor2 CreateIndependentDescriptor(Point3d[] points)
+        private static Descriptor CreateIndependentDescriptor(Point3d[] points)
         {
             var indices = FindIndependentPointIndices(points);
 
@@ -69,7 +69,7 @@ namespace Chonk.Matching
                 points, indices.Take(3).ToList());
         }
 
-        private static Descriptor2 CreatePlaneDescriptor(Plane plane, Point3d[] points, List<int> indices)
+        private static Descriptor CreatePlaneDescriptor(Plane plane, Point3d[] points, List<int> indices)
         {
             var isPlanar = true;
 
@@ -344,7 +344,7 @@ namespace Chonk.Matching
     /// Holds flattened descriptor values, the kind of layout they use and the indices of the points
     /// that fixed the frame.
     /// </summary>
-    internal class Descriptor2
+    internal class Descriptor
     {
         private readonly double[] values;
         internal double[] GetValues() => values;
@@ -353,19 +353,19 @@ namespace Chonk.Matching
         private readonly List<int> indices;
         internal List<int> GetIndices() => indices;
 
-        internal Descriptor2(double[] values, DescriptorKind kind, List<int> indices)
+        internal Descriptor(double[] values, DescriptorKind kind, List<int> indices)
         {
             this.values = values;
             this.kind = kind;
             this.indices = indices;
         }
 
-        internal Descriptor2()
+        internal Descriptor()
         {
             kind = DescriptorKind.Empty;
         }
 
-        internal Match MatchValues(Descriptor2 other, double tolerance)
+        internal Match MatchValues(Descriptor other, double tolerance)
         {
             // Descriptors of different kinds never match, even if their values could be compared.
             if(GetKind() != other.GetKind())
@@ -386,7 +386,7 @@ namespace Chonk.Matching
             return PointDescriptors.MatchDescriptors(GetValues(), other.GetValues(), tolerance);
         }
 
-        internal Match MatchScaled(Descriptor2 other)
+        internal Match MatchScaled(Descriptor other)
         {
             if(GetKind() != other.GetKind())
             {
@@ -405,20 +405,20 @@ namespace Chonk.Matching
                     // the scale is the ratio of the two first values. A zero value in other divides
                     // by zero.
                     scale = GetValues()[0] / other.GetValues()[0];
-                    scaledValues = VectorScaling.mg(other.GetValues(), scale);
+                    scaledValues = VectorScaling.Scale(other.GetValues(), scale);
                     return new(GetValues().SameWithSameLength(scaledValues, Common.EqualDoubles, Globals.absoluteTolerance), scale: scale);
                 case DescriptorKind.Planar:
                     // The second independent point always lands on the plane's X axis, so its X
                     // value is its distance from the origin and serves as the scale reference.
                     scale = GetValues()[GetIndices()[1] *2] / other.GetValues()[other.GetIndices()[1] *2];
-                    scaledValues = VectorScaling.mg(other.GetValues(), scale);
+                    scaledValues = VectorScaling.Scale(other.GetValues(), scale);
                     return new(GetValues().Same(scaledValues, Common.EqualDoubles, Globals.absoluteTolerance), scale: scale);
             }
 
             // The Spatial layout has 3 values per point, so the second independent point's X sits
             // at index times 3.
             scale = GetValues()[GetIndices()[1] *3] / other.GetValues()[other.GetIndices()[1] *3];
-            scaledValues = VectorScaling.mg(other.GetValues(), scale);
+            scaledValues = VectorScaling.Scale(other.GetValues(), scale);
             // MatchDescriptors returns a new Match, so the scale is set on it afterwards.
             var match = PointDescriptors.MatchDescriptors(GetValues(), scaledValues, Globals.absoluteTolerance); match.Scale = scale;
             return match;
