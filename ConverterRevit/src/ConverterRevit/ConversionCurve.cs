@@ -51,8 +51,8 @@ public static class ConversionCurve
                 if (facingFlipped)
                     facing = facing.Negate();
                 
-                points.Add(Utils.ToRhino3dmPoint(endPoint1 + facing  + new Autodesk.Revit.DB.XYZ(0, 0, 1), zOffset));
-                points.Add(Utils.ToRhino3dmPoint(endPoint1 + new Autodesk.Revit.DB.XYZ(0, 0, 1), zOffset));
+                points.Add(Utils.ToRhino3dmPoint(endPoint1 + facing  + up, zOffset));
+                points.Add(Utils.ToRhino3dmPoint(endPoint1 + up, zOffset));
             }
 
             newGeometry = new DocumentGeometryCurve(

@@ -87,16 +87,14 @@ public static class ConversionFamilyInstance
         if (super == null)
             return false;
 
-        var child = super;
+        var outermost = super;
 
         // Walks up SuperComponent to the outermost family instance; only that one's Mirrored flag
         // is used.
-        while (child.SuperComponent is FamilyInstance superFI)
-            child = superFI;
+        while (outermost.SuperComponent is FamilyInstance superFI)
+            outermost = superFI;
 
-        var direction = child.Mirrored;
-        
-        return direction;
+        return outermost.Mirrored;
     }
 
     public static Tuple<string, string> DocumentGeometryNameToFamilyId(string name)
@@ -105,9 +103,9 @@ public static class ConversionFamilyInstance
         // as the type; with no separator the type is empty.
         string[] parts = name.Split(familySymbolInstanceSplitString, StringSplitOptions.None);
       
-        string id = parts[0];
-        string value = parts.Length > 1 ? parts[1] : "";
+        string familyName = parts[0];
+        string typeName = parts.Length > 1 ? parts[1] : "";
         
-        return new Tuple<string, string>(id, value);
+        return new Tuple<string, string>(familyName, typeName);
     }
 }

@@ -23,7 +23,7 @@ public class ConversionRoom
         
         var polylines = boundarySegments.Select(segments => ConvertToPolyline(segments));
 
-        var sum = boundarySegments.SelectMany(e => e)
+        var endPoints = boundarySegments.SelectMany(e => e)
             .Select(e => e.GetCurve())
             .SelectMany(e => new Autodesk.Revit.DB.XYZ[] { e.GetEndPoint(0), e.GetEndPoint(1) })
             .Select(x => Utils.ToRhino3dmPoint(x, zOffset))
@@ -31,9 +31,9 @@ public class ConversionRoom
         
         // The label point is the mean of every segment endpoint, so each shared corner counts
         // twice; without boundaries it falls back to the origin.
-        var sumAverage = sum.Length > 0 ? new Point3d(sum.Average(e => e.X), sum.Average(e => e.Y), sum.Average(e => e.Z)) : new Point3d(0,0,0);
+        var averagePoint = endPoints.Length > 0 ? new Point3d(endPoints.Average(e => e.X), endPoints.Average(e => e.Y), endPoints.Average(e => e.Z)) : new Point3d(0,0,0);
         
-        var point3D = Utils.ToRhino3dmPoint(new Autodesk.Revit.DB.XYZ(sumAverage.X, sumAverage.Y, sumAverage.Z));
+        var point3D = Utils.ToRhino3dmPoint(new Autodesk.Revit.DB.XYZ(averagePoint.X, averagePoint.Y, averagePoint.Z));
 
         var points = new Point3d[] { point3D };
 

@@ -19,7 +19,7 @@ public class ConversionRoomSeparationCurve
             var converted = ConversionCurve.CreateCurveGeometry(curve, id, null, zOffset);
             if (converted.IsSuccess())
             {
-                return (DocumentGeometryBase)converted.GetGeometry();
+                return converted.GetGeometry();
             }
         }
 
