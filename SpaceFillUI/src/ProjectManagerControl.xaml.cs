@@ -226,8 +226,8 @@ namespace SpaceFillUI
             var viewModel = canvas?.DataContext as ClusterViewModel;
             if (canvas == null)
                 return;
-            var secondspeerloop = viewModel.InterpolationPolygons.Count / 30.0;
-            StartInterpolationPreview(canvas, viewModel, smooth: true, secondsPerLoop: secondspeerloop);
+            var secondsPerLoop = viewModel.InterpolationPolygons.Count / 30.0;
+            StartInterpolationPreview(canvas, viewModel, smooth: true, secondsPerLoop: secondsPerLoop);
         }
 
 
@@ -247,10 +247,6 @@ namespace SpaceFillUI
                 (bounds.Min.X, bounds.Min.Y, bounds.Max.X, bounds.Max.Y),
                 canvas.ActualWidth, canvas.ActualHeight, scale);
 
-            // Create anchor points for the visualization
-            var anchorPoints = polygons.SelectMany(p => p.CreateAnchorPoints());
-            var anchorPointsList = anchorPoints.ToList();
-
             var (anchorMinX, anchorMinY, anchorMaxX, anchorMaxY) =
                 CalculateBounds(anchorPolygon);
             var anchorScale = RoomVisualizationHelper.CalculateScale(
@@ -261,7 +257,7 @@ namespace SpaceFillUI
                 canvas.ActualWidth, canvas.ActualHeight, anchorScale);
 
             var cluster = viewModel.Cluster;
-            var anchorPoints2 = anchorPolygon.CreateAnchorPoints();
+            var anchors = anchorPolygon.CreateAnchorPoints();
 
             for (int i = 0; i < cluster.Content.Length; i++)
             {
@@ -273,7 +269,7 @@ namespace SpaceFillUI
                 {
                     foreach (var transformKey in transformDict[contentName])
                     {
-                        var anchorMatchMat = GetTransformToAnchorPoint(anchorPoints2[i]);
+                        var anchorMatchMat = GetTransformToAnchorPoint(anchors[i]);
                         var fromAnchorToContentMat = transformKey.GetTransformFromAnchorToContentLocal();
 
                         // The right-hand matrix applies first: content goes from anchor-local
@@ -303,8 +299,8 @@ namespace SpaceFillUI
             RoomVisualizationHelper.DrawPolygon(canvas, anchorPolygon, anchorScale, anchorOffset,
                     new SolidColorBrush(Color.FromRgb(80, 80, 80)), 2);
 
-            var polycenter = anchorPolygon.GetBoundingBox().Min;
-            var translatemat = Rhino.Geometry.Transform.Translation(new Vector3d(polycenter.X, polycenter.Y, 0));
+            var boundingBoxMin = anchorPolygon.GetBoundingBox().Min;
+            var translatemat = Rhino.Geometry.Transform.Translation(new Vector3d(boundingBoxMin.X, boundingBoxMin.Y, 0));
             foreach (var poly in polygons)
             {
                 poly.Transform(translatemat);
@@ -331,10 +327,9 @@ namespace SpaceFillUI
             // carries that frame onto the given anchor, so content stored relative to the unit
             // frame lands on the anchor.
             var dummyAnchorPoint = new DocumentGeometryCurve(new[] { new Point3d(0, 0, 0), new Point3d(1.0, 0, 0), new Point3d(0, 1.0, 0), new Point3d(0, 0, 1) }, Guid.NewGuid(), [], false);
-            var matchResult = ((DocumentGeometryBase)dummyAnchorPoint).EqualsIsometrically(anchorPoint);
+            var matchResult = dummyAnchorPoint.EqualsIsometrically(anchorPoint);
 
-            var transform = TransformCreation.CreateSingleTransform(dummyAnchorPoint, anchorPoint, matchResult);
-            return transform;
+            return TransformCreation.CreateSingleTransform(dummyAnchorPoint, anchorPoint, matchResult);
         }
   
 
@@ -514,8 +509,8 @@ namespace SpaceFillUI
             if (dt <= 0) return;
 
             // Cycle: N polygons -> secondsPerLoop
-            double cyclesPerSecond = st.N / st.SecondsPerLoop;
-            st.IndexFloat += dt * cyclesPerSecond;
+            double polygonsPerSecond = st.N / st.SecondsPerLoop;
+            st.IndexFloat += dt * polygonsPerSecond;
 
             // Wrap modulo N and compute neighbors for per-frame lerp
             double wrapped = st.IndexFloat % st.N; if (wrapped < 0) wrapped += st.N;

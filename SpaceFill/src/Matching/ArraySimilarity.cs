@@ -18,7 +18,7 @@ internal class ArraySimilarity
 	/// </summary>
 	public static double Similarity ( double[] reference, double[] values )
 	{
-		var maxScores = 0d;
+		var scoreSum = 0d;
 
 		for ( var index = 0; index < reference.Length; index++ )
 		{
@@ -28,15 +28,15 @@ internal class ArraySimilarity
 			// Two zeros count as a full match instead of dividing zero by zero.
 			if ( value1 == 0 && value2 == 0 )
 			{
-				maxScores++;
+				scoreSum++;
 				continue;
 			}
 
 			var min = Math.Min ( value1, value2 );
 			var max = Math.Max ( value1, value2 );
-			maxScores += min / max;
+			scoreSum += min / max;
 		}
 
-		return maxScores / reference.Length;
+		return scoreSum / reference.Length;
 	}
 }

@@ -93,10 +93,8 @@ public class Filler ( List<RoomCluster> roomClusterCandidates, RevitRoomSimplifi
 			}
 		}
 
-		var sortedClusterSolutions = clusterSolutions.OrderByDescending ( static clusters =>
+		return clusterSolutions.OrderByDescending ( static clusters =>
 			clusters.First ().Score.GetAverage () ).ToList ();
-
-		return sortedClusterSolutions;
 	}
 
 	private Score GetScore ( RoomCluster roomCluster, int anchorIndex, bool reversed )
@@ -127,16 +125,16 @@ public class Filler ( List<RoomCluster> roomClusterCandidates, RevitRoomSimplifi
 
 		foreach ( var index in Enumerable.Range ( 0, roomCluster.GetDocumentsCount () ) )
 		{
-			var nextScoresPerSegment = new double[exampleSegmentLengths.Length];
+			var scoresPerSegment = new double[exampleSegmentLengths.Length];
 
 			for ( var lengthsIndex = 0; lengthsIndex < exampleSegmentLengths.Length; lengthsIndex++ )
 			{
 				var currentExampleLength = exampleSegmentLengths[lengthsIndex];
 				var currentDocumentLength = roomCluster.Statistics.GlobalSegmentSizes[lengthsIndex][index];
-				nextScoresPerSegment[lengthsIndex] = Math.Abs ( currentExampleLength / currentDocumentLength - 1 );
+				scoresPerSegment[lengthsIndex] = Math.Abs ( currentExampleLength / currentDocumentLength - 1 );
 			}
 
-			var inverted = 1 - nextScoresPerSegment.Average ();
+			var inverted = 1 - scoresPerSegment.Average ();
 			maxDocumentLengthScores = Math.Max ( maxDocumentLengthScores, inverted );
 		}
 
@@ -177,8 +175,7 @@ public class Filler ( List<RoomCluster> roomClusterCandidates, RevitRoomSimplifi
 					// Maps the content's anchor-local placement into room coordinates through the
 					// anchor.
 					var contentTransform = anchorTransform * contentElementTransform;
-					var contentElement = new ContentElement ( nameKey, contentTransform );
-					yield return contentElement;
+					yield return new ContentElement ( nameKey, contentTransform );
 				}
 			}
 		}
@@ -195,22 +192,18 @@ public class Filler ( List<RoomCluster> roomClusterCandidates, RevitRoomSimplifi
 
 		var matchUniversalToAnchor = originCurve.EqualsIsometrically ( anchor );
 
-		Transform sourceTransform = TransformCreation.CreateSingleTransform ( originCurve, anchor, matchUniversalToAnchor );
-
-		return sourceTransform;
+		return TransformCreation.CreateSingleTransform ( originCurve, anchor, matchUniversalToAnchor );
 	}
 
 	private double GetContextualAreaScore ( RoomCluster roomCluster, int anchorIndex, bool reversed )
 	{
-		var exampleSegmentLengths = this._roomToFill.AverageAreaConnectingRoomOnSegments;
+		var exampleSegmentAreas = this._roomToFill.AverageAreaConnectingRoomOnSegments;
 
-		if ( reversed ) exampleSegmentLengths = ReverseArray ( exampleSegmentLengths );
+		if ( reversed ) exampleSegmentAreas = ReverseArray ( exampleSegmentAreas );
 
-		exampleSegmentLengths = exampleSegmentLengths.CreateShiftedWrapped ( anchorIndex ).ToArray ();
+		exampleSegmentAreas = exampleSegmentAreas.CreateShiftedWrapped ( anchorIndex ).ToArray ();
 
-		var contextualAreaScore = ArraySimilarity.Similarity ( exampleSegmentLengths, roomCluster.Statistics.AverageAreaConnectingRooms );
-
-		return contextualAreaScore;
+		return ArraySimilarity.Similarity ( exampleSegmentAreas, roomCluster.Statistics.AverageAreaConnectingRooms );
 	}
 
 	/// <summary>
