@@ -516,8 +516,7 @@ namespace SpaceFillRevit2026.DockablePane
             var existingIdsPresent = elementIdsPresent.Select(id => id.ToGuid()).ToHashSet();
 
             // Invert the naming convention here
-            Diff diff = classifier.Run(presentGeometries.ToArray(), pastGeometries.ToArray(), existingIdsPresent, existingIdsPast);
-            return diff;
+            return classifier.Run(presentGeometries.ToArray(), pastGeometries.ToArray(), existingIdsPresent, existingIdsPast);
         }
 
         private void HighlightDiffElements(View activeView, List<ElementId> addedElementIds, List<ElementId> removedElementIds, List<ElementId> inferredIsometricElementIds, List<ElementId> inferredScaledElementIds)
@@ -993,11 +992,9 @@ namespace SpaceFillRevit2026.DockablePane
                 // Update UI
                 Dispatcher.Invoke(() =>
                 {
-                    // Despite its name, totalCount holds only the number of differing rows;
-                    // sameCount is the rest.
-                    var totalCount = allParameterDifferences.Count(p => p.IsDifferent);
-                    var sameCount = allParameterDifferences.Count - totalCount;
-                    DifferencesCountText.Text = $"Found {allParameterDifferences.Count} parameters: {totalCount} different, {sameCount} same";
+                    var differentCount = allParameterDifferences.Count(p => p.IsDifferent);
+                    var sameCount = allParameterDifferences.Count - differentCount;
+                    DifferencesCountText.Text = $"Found {allParameterDifferences.Count} parameters: {differentCount} different, {sameCount} same";
 
                     // Show the parameter differences section
                     ParameterDifferencesSection.Visibility = System.Windows.Visibility.Visible;

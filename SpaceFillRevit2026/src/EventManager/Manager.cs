@@ -154,12 +154,12 @@ internal class SpaceSuggestionHandler : IExternalEventHandler
                 return;
             }
 
-            var chonk = SpaceFill.IO.LoadDataSet(Utils.RoomLibraryPath);
+            var library = SpaceFill.IO.LoadDataSet(Utils.RoomLibraryPath);
 
             // Only the first new unfurnished room gets suggestions per change; the others wait for
             // a later change.
             var layoutCandidates = Commands.Interpolate.FillCommand.ProposeLayouts(request.Doc,
-                Manager.RevitRoomsSnapshot, roomsFiltered.First(), chonk, out var targetRoom);
+                Manager.RevitRoomsSnapshot, roomsFiltered.First(), library, out var targetRoom);
 
             var pane = app.GetDockablePane(DockablePane.DockablePaneIdProvider.PaneId);
             // The pane is only opened when there are candidates; an already shown pane is still
@@ -170,8 +170,8 @@ internal class SpaceSuggestionHandler : IExternalEventHandler
             }
 
             var dockablePane = App.GetDockablePane();
-            dockablePane?.ShowLayoutOptions(layoutCandidates, targetRoom.Finish, chonk.FamilySymbols,
-                request.Doc, chonk);
+            dockablePane?.ShowLayoutOptions(layoutCandidates, targetRoom.Finish, library.FamilySymbols,
+                request.Doc, library);
         }
         catch (System.Exception)
         {
@@ -188,14 +188,14 @@ internal class SpaceSuggestionHandler : IExternalEventHandler
     private static List<SpaceFill.RevitRoom> DiffRooms(List<SpaceFill.RevitRoom> roomsNow,
         List<SpaceFill.RevitRoom> roomsPrevState)
     {
-        var listNew = new List<SpaceFill.RevitRoom>();
-        foreach (var r1 in roomsNow)
+        var newRooms = new List<SpaceFill.RevitRoom>();
+        foreach (var room in roomsNow)
         {
-            var pointsNow = r1.Outer.Finish.Points;
+            var pointsNow = room.Outer.Finish.Points;
             var isNew = true;
-            foreach (var r2 in roomsPrevState)
+            foreach (var previousRoom in roomsPrevState)
             {
-                var pointsSnapshot = r2.Outer.Finish.Points;
+                var pointsSnapshot = previousRoom.Outer.Finish.Points;
                 if (global::Utils.Similarity.SameCircularReflected(pointsNow, pointsSnapshot, Chonk.Geometry.Utils.AlmostEquals, Chonk.Globals.absoluteTolerance))
                 {
                     isNew = false;
@@ -204,11 +204,11 @@ internal class SpaceSuggestionHandler : IExternalEventHandler
 
             if (isNew)
             {
-                listNew.Add(r1);
+                newRooms.Add(room);
             }
         }
 
-        return listNew;
+        return newRooms;
     }
 
     public string GetName()

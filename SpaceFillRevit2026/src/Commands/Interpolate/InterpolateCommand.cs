@@ -7,7 +7,7 @@ using ConverterRevit;
 using Rhino.Geometry;
 using SpaceFill;
 using Utils;
-using RevitGeo = Autodesk.Revit.DB.Line;
+using RevitLine = Autodesk.Revit.DB.Line;
 
 namespace SpaceFillRevit2026.Commands.Interpolate
 {
@@ -39,11 +39,11 @@ namespace SpaceFillRevit2026.Commands.Interpolate
 
                 // Every level is visited unless levelId is given, in which case only that level is
                 // collected. A level with no circuits still gets an empty list.
-                foreach (var l in new FilteredElementCollector(doc).OfClass(typeof(Level)).ToElements())
+                foreach (var levelElement in new FilteredElementCollector(doc).OfClass(typeof(Level)).ToElements())
                 {
-                    if (levelId != null && l.Id != levelId) continue;
-                    var lv = l as Level;
-                    var circuitSet = doc.get_PlanTopology(lv).Circuits;
+                    if (levelId != null && levelElement.Id != levelId) continue;
+                    var level = levelElement as Level;
+                    var circuitSet = doc.get_PlanTopology(level).Circuits;
 
                     var levelRooms = new List<RevitRoom>();
 
@@ -53,16 +53,16 @@ namespace SpaceFillRevit2026.Commands.Interpolate
                         {
                             //  Data comes straight from the room object
                             var uv = circuit.GetPointInside();
-                            var xyz1 = new XYZ(uv.U, uv.V, lv.Elevation);
-                            Room room1 = doc.GetRoomAtPoint(xyz1);
+                            var pointInside = new XYZ(uv.U, uv.V, level.Elevation);
+                            Room locatedRoom = doc.GetRoomAtPoint(pointInside);
                             // A room whose base lies above its level holds no point at the level's
                             // height; it is left out and the scan goes on.
-                            if (room1 == null) continue;
+                            if (locatedRoom == null) continue;
                             // Instances mapped to this room by MapFurnitureByRoom are passed in as
                             // its furniture. A room with none gets an empty list.
-                            var doors = furnitureMap.TryGetValue(room1.Id, out var existingDoors) ? existingDoors : new List<FamilyInstance>();
-                            var doorsIncloded = new List<IDocumentGeometry>();
-                            RevitRoom item = ToGeometry(room1, true, doors.Select(f => ConverterRevit.ConversionFamilyInstance.DocumentGeometry(f)), doorsIncloded);
+                            var roomFurniture = furnitureMap.TryGetValue(locatedRoom.Id, out var mappedFurniture) ? mappedFurniture : new List<FamilyInstance>();
+                            var doorsIncluded = new List<IDocumentGeometry>();
+                            RevitRoom item = ToGeometry(locatedRoom, true, roomFurniture.Select(f => ConverterRevit.ConversionFamilyInstance.DocumentGeometry(f)), doorsIncluded);
                             levelRooms.Add(item);
                         }
                         else
@@ -71,16 +71,16 @@ namespace SpaceFillRevit2026.Commands.Interpolate
                             //  It is not bound by walls.
 
                             //  Create the room
-                            Room room2 = doc.Create.NewRoom(null, circuit);
+                            Room createdRoom = doc.Create.NewRoom(null, circuit);
 
                             //  Gather the furniture within the hypotetical room
-                            IList<IDocumentGeometry> furniture = GetFurnitureInRoom(doc, room2, normalFurniture);
-                            var doorsIncloded = new List<IDocumentGeometry>();
-                            RevitRoom item = ToGeometry(room2, false, furniture, doorsIncloded);
+                            IList<IDocumentGeometry> furniture = GetFurnitureInRoom(doc, createdRoom, normalFurniture);
+                            var doorsIncluded = new List<IDocumentGeometry>();
+                            RevitRoom item = ToGeometry(createdRoom, false, furniture, doorsIncluded);
                             levelRooms.Add(item);
                         }
                     }
-                    allRooms.Add(lv.Id, levelRooms);
+                    allRooms.Add(level.Id, levelRooms);
                 }
 
                 // Rolling back discards the rooms created for unplaced circuits, so the model is
@@ -97,29 +97,29 @@ namespace SpaceFillRevit2026.Commands.Interpolate
         /// Splits the instances into those that report a room, grouped by room id, and those with
         /// no room, which are left for the point-in-room test.
         /// </summary>
-        private static (Dictionary<ElementId, List<FamilyInstance>> doors, List<FamilyInstance> normalFurniture) MapFurnitureByRoom(IList<FamilyInstance> pointPlaced)
+        private static (Dictionary<ElementId, List<FamilyInstance>> furnitureMap, List<FamilyInstance> normalFurniture) MapFurnitureByRoom(IList<FamilyInstance> pointPlaced)
         {
-            var doorMap = new Dictionary<ElementId, List<FamilyInstance>>();
+            var furnitureMap = new Dictionary<ElementId, List<FamilyInstance>>();
             var normalFurniture = new List<FamilyInstance>();
 
             for (int i = 0; i < pointPlaced.Count; i++)
             {
-                FamilyInstance door = pointPlaced[i];
+                FamilyInstance instance = pointPlaced[i];
                 // Room is read from the model as it stands, before any temporary rooms are
                 // created, so unplaced areas always give null here.
-                Room room = door.Room;
+                Room room = instance.Room;
                 if (room == null)
                 {
-                    normalFurniture.Add(door);
+                    normalFurniture.Add(instance);
                     continue;
                 }
 
-                if (doorMap.ContainsKey(room.Id))
-                    doorMap[room.Id].Add(door);
+                if (furnitureMap.ContainsKey(room.Id))
+                    furnitureMap[room.Id].Add(instance);
                 else
-                    doorMap.Add(room.Id, new List<FamilyInstance> { door });
+                    furnitureMap.Add(room.Id, new List<FamilyInstance> { instance });
             }
-            return (doorMap, normalFurniture);
+            return (furnitureMap, normalFurniture);
         }
 
         private static void EnrichRoomsWithFeatures(Dictionary<ElementId, List<RevitRoom>> allRooms)
@@ -196,8 +196,7 @@ namespace SpaceFillRevit2026.Commands.Interpolate
                 if (to != null && to.Id == room.Id ||
                     from != null && from.Id == room.Id)
                 {
-                    IDocumentGeometry geom = ConverterRevit.ConversionFamilyInstance.DocumentGeometry(door);
-                    yield return geom;
+                    yield return ConverterRevit.ConversionFamilyInstance.DocumentGeometry(door);
                 }
             }
         }
@@ -210,29 +209,29 @@ namespace SpaceFillRevit2026.Commands.Interpolate
             // along the wall faces.
             boundaryOptions.SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Center;
             //  Order by are makes sure the outer loop comes first
-            var polygonsInternal = room.GetBoundarySegments(boundaryOptions)
+            var centerPolygons = room.GetBoundarySegments(boundaryOptions)
                 .Select(loop => LoopToPolygon(loop)).OrderByDescending(p => p.Area());
 
             // The loop with the largest area is taken as the outer boundary. This throws if the
             // room has no boundary segments.
-            Polygon internalPolygon = polygonsInternal.First();
-            internalPolygon.RemoveRedundantVertices();
+            Polygon centerPolygon = centerPolygons.First();
+            centerPolygon.RemoveRedundantVertices();
 
             //  Gather the boundary of the hypothetical room at the wall finish face
-            var boundaryOptions1 = new SpatialElementBoundaryOptions();
-            boundaryOptions1.SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish;
+            var finishBoundaryOptions = new SpatialElementBoundaryOptions();
+            finishBoundaryOptions.SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish;
             //  Order by are makes sure the outer loop comes first
-            var polygonsWithWallAreaInculded = room.GetBoundarySegments(boundaryOptions1)
+            var finishPolygons = room.GetBoundarySegments(finishBoundaryOptions)
                 .Select(loop => LoopToPolygon(loop)).OrderByDescending(p => p.Area());
-            Polygon wallAreaPolygon = polygonsWithWallAreaInculded.First();
-            wallAreaPolygon.RemoveRedundantVertices();
+            Polygon finishPolygon = finishPolygons.First();
+            finishPolygon.RemoveRedundantVertices();
 
-            var rooomBoundaryPolygon = new RoomBoundaryPolygon(internalPolygon, wallAreaPolygon);
+            var outerBoundaryPolygon = new RoomBoundaryPolygon(centerPolygon, finishPolygon);
 
             // handle the holes (inner space). Linke them together
-            var roomBoundaryPolygons = polygonsInternal
+            var roomBoundaryPolygons = centerPolygons
             .Skip(1)
-            .Zip(polygonsWithWallAreaInculded.Skip(1), (center, finish) => new RoomBoundaryPolygon(center, finish))
+            .Zip(finishPolygons.Skip(1), (center, finish) => new RoomBoundaryPolygon(center, finish))
             .ToList();
 
             for (int i = 0; i < roomBoundaryPolygons.Count; i++)
@@ -246,8 +245,7 @@ namespace SpaceFillRevit2026.Commands.Interpolate
 
             // Rooms that were created only for this pass get no id, because their elements do not
             // survive the rollback.
-            RevitRoom revitRoom = new RevitRoom(rooomBoundaryPolygon, roomBoundaryPolygons.ToList(), furniture.ToList(), doorsRoom.ToList(), name, exists ? room.Id.Value : null);
-            return revitRoom;
+            return new RevitRoom(outerBoundaryPolygon, roomBoundaryPolygons.ToList(), furniture.ToList(), doorsRoom.ToList(), name, exists ? room.Id.Value : null);
         }
 
         private static Polygon LoopToPolygon(IEnumerable<BoundarySegment> boundarySegments)
@@ -258,17 +256,17 @@ namespace SpaceFillRevit2026.Commands.Interpolate
                 Autodesk.Revit.DB.Curve curve = segment.GetCurve();
                 // For a straight line only the start point is kept, because the next segment of
                 // the loop supplies the end point.
-                if (curve.GetType() == typeof(RevitGeo))
+                if (curve.GetType() == typeof(RevitLine))
                 {
                     pointsList.Add(ConverterRevit.Utils.ToRhino3dmPoint(curve.GetEndPoint(0)));
                 }
                 else
                 {
-                    IList<XYZ> pointsTellalating = curve.Tessellate();
+                    IList<XYZ> tessellatedPoints = curve.Tessellate();
                     // The last tessellated point is dropped because it equals the start of the
                     // next segment, so no vertex is duplicated.
-                    pointsList.AddRange(pointsTellalating
-                   .Take(pointsTellalating.Count - 1)
+                    pointsList.AddRange(tessellatedPoints
+                   .Take(tessellatedPoints.Count - 1)
                    .Select(p => ConverterRevit.Utils.ToRhino3dmPoint(p))
                 );
                 }

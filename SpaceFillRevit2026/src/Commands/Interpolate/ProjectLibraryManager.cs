@@ -69,8 +69,7 @@ internal static class ProjectLibraryManager
         {
             dedupedNewRooms[i].FilePath = documentPath;
         }
-        var dedupedNewSymbols = newSymbols;
-        return new SourceData(dedupedNewRooms, dedupedNewSymbols);
+        return new SourceData(dedupedNewRooms, newSymbols);
     }
 
     private static Tuple<List<RevitRoom>, List<FamilySymbolData>> GetSourceDataOtherDocument(
@@ -85,7 +84,7 @@ internal static class ProjectLibraryManager
             // ToList forces the lazy iterator to run now, because it needs otherDoc, which is
             // closed when this returns.
             var furnitureSymbolsOtherDocument = GetFurnitureSymbols(spacesOtherDocument, otherDoc).ToList();
-            return Tuple.Create(spacesOtherDocument, furnitureSymbolsOtherDocument.ToList());
+            return Tuple.Create(spacesOtherDocument, furnitureSymbolsOtherDocument);
         }
         finally
         {
@@ -112,8 +111,7 @@ internal static class ProjectLibraryManager
             var (familyName, typeName) = ConversionFamilyInstance.DocumentGeometryNameToFamilyId(id);
             var outlines = Outlines.GetTopOutlinesForSymbol(otherDoc, familyName, typeName);
             string? path = GetFamilyPath(otherDoc, familyName, typeName);
-            var fs = new FamilySymbolData(familyName, typeName, path, outlines);
-            yield return fs;
+            yield return new FamilySymbolData(familyName, typeName, path, outlines);
         }
     }
 
@@ -137,10 +135,10 @@ internal static class ProjectLibraryManager
             if (!string.IsNullOrWhiteSpace(path)) return path;
             // The file is named after the family only, so families with the same name from
             // different projects overwrite each other's saved copy.
-            string aPath = Path.Combine(GetAppDataDirectoryApp("SpaceFill"), family.Name + ".rfa");
+            string copyPath = Path.Combine(GetAppDataDirectoryApp("SpaceFill"), family.Name + ".rfa");
             var options = new SaveAsOptions() { OverwriteExistingFile = true };
-            famDoc.SaveAs(aPath, options);
-            return aPath; // fall back: save to disk
+            famDoc.SaveAs(copyPath, options);
+            return copyPath; // fall back: save to disk
         }
         finally
         {

@@ -102,9 +102,7 @@ internal static class Outlines
             .ToList();
 
         // Walk the edges into closed loops in XY
-        var loops2D = ChainEdgesToLoops(border, xyTol);
-
-        return loops2D;
+        return ChainEdgesToLoops(border, xyTol);
     }
 
     private static void AddEdge(Dictionary<Edge2, int> dict, Edge2 e)
@@ -121,10 +119,10 @@ internal static class Outlines
     {
         // Build adjacency: point -> neighbors
         var adj = new Dictionary<Pt2, List<Pt2>>();
-        void add(Pt2 by, Pt2 do_)
+        void add(Pt2 point, Pt2 neighbor)
         {
-            if (!adj.TryGetValue(by, out var list)) adj[by] = list = new List<Pt2>();
-            list.Add(do_);
+            if (!adj.TryGetValue(point, out var list)) adj[point] = list = new List<Pt2>();
+            list.Add(neighbor);
         }
         foreach (var e in edges) { add(e.A, e.B); add(e.B, e.A); }
 
@@ -277,9 +275,9 @@ internal static class Outlines
 
                 // The geometry is taken in the symbol's own coordinates, so the identity transform
                 // is used.
-                var rings = GetLargestXYLoop(pf, Transform.Identity);
-                if (rings != null && rings.Count >= 3)
-                    loopsXY.Add(rings);
+                var largestLoop = GetLargestXYLoop(pf, Transform.Identity);
+                if (largestLoop != null && largestLoop.Count >= 3)
+                    loopsXY.Add(largestLoop);
             }
         }
 

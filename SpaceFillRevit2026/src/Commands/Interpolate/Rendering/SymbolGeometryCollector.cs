@@ -56,8 +56,8 @@ namespace SpaceFillRevit2026.Commands.Interpolate.Rendering
                         if (sub != null)
                             Collect(sub, nested, solids, meshes);
                         break;
-                    case GeometryElement ge2:
-                        Collect(ge2, accT, solids, meshes);
+                    case GeometryElement childElement:
+                        Collect(childElement, accT, solids, meshes);
                         break;
                 }
             }
