@@ -25,7 +25,7 @@ using Vector3d = Rhino.Geometry.Vector3d;
 namespace SpaceFill.Tests.Addin;
 
 /// <summary>
-/// The add-in's jobs through its own code, on documents built with the Revit stand-in. Each test has
+/// The add-in's tasks through its own code, on documents built with the Revit stand-in. Each test has
 /// its own temporary HOME for the app-data folder (licence, settings, library, saved families):
 /// HOME is process-wide, so these run in the collection that keeps such tests apart.
 /// </summary>
@@ -172,7 +172,7 @@ public class AddinTests : IDisposable
         var b = Path.Combine(AppData, "b.rvt");
         Project(a, (4, 3));
         Project(b, (4, 3), (6, 3)); // the 4 x 3 office repeats project a's
-        var library = Path.Combine(AppData, "library-job2.json");
+        var library = Path.Combine(AppData, "library.json");
 
         ProjectLibraryManager.ProcessNewProjects(new Autodesk.Revit.ApplicationServices.Application(), library, new List<string> { a, b });
 
@@ -366,8 +366,6 @@ public class AddinTests : IDisposable
         doc.ActiveView.GenLevel = null;
         Assert.Equal(0, Scans(UndoOperation.NoOperation, edit));
     }
-
-    // ----- Faults the jobs rest on -----
 
     [Fact]
     public void RoomScan_takes_only_point_placed_instances_of_furniture_like_categories()

@@ -13,7 +13,7 @@ using SC = Chonk.Descriptors.SpaceCoordinates;
 
 namespace SpaceFill.Tests.Chonk;
 
-public class ChonkFaultTests
+public class ChonkRuleTests
 {
     [Fact]
     public void Descriptor_kinds_match_only_their_own_kind()

@@ -13,7 +13,7 @@ using SC = Chonk.Descriptors.SpaceCoordinates;
 
 namespace SpaceFill.Tests.Chonk;
 
-public class ChonkJobTests
+public class ChonkTests
 {
     [Fact]
     public async Task AutoBlock_proposes_the_repeated_pair()
